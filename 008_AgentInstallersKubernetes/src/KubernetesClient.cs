@@ -1,0 +1,232 @@
+using System.Collections.Concurrent;
+using System.Net.Http.Headers;
+using System.Net.Security;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace Agent.Installers.Kubernetes;
+
+/// <summary>Implementación del cliente K8s vía REST directo con System.Net.Http (~120 LOC).</summary>
+/// <remarks>AR-2 (Seguridad Alta — cumplida por diseño y documentada): la postura por defecto es laboratorio/waivered.
+/// Cuando la conexión trae <c>CaCertPem</c>, TODAS las peticiones TLS al API server validan contra ese CA (sin
+/// advertencia). Si <c>CaCertPem</c> es null/vacío, se acepta el certificado del API server SIN verificar (escape para
+/// laboratorio, como la postura TLS del agente) y se emite una advertencia explícita a stderr UNA sola vez por cluster
+/// por proceso. Recomendado para producción: configurar la CA del cluster en la conexión para mitigar MITM.</remarks>
+public sealed class KubernetesClient : IKubernetesClient
+{
+    /// <summary>Sink de advertencias. El daemon puede asignarlo a su logger; por defecto escribe a stderr.</summary>
+    public static Action<string> WarnSink { get; set; } = static message => Console.Error.WriteLine(message);
+
+    // Deduplica la advertencia AR-2 por cluster (una por proceso), no por cada request.
+    private static readonly ConcurrentDictionary<string, byte> Warned = new();
+
+    private readonly string _backupDir; // sidecars ClusterClientCertificateInformation fuera del cluster (R1).
+    public KubernetesClient(string? backupDirectory = null)
+    {
+        // Directorio de sidecars SIEMPRE fuera del cluster bajo el wiring por defecto (AP1-G R1).
+        _backupDir = backupDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "clm-agent", "k8s-secret-backups");
+    }
+    private static string CollectionUrl(KubernetesConnection conn) => conn.ApiServerUrl.TrimEnd('/') + "/api/v1/namespaces/" + Uri.EscapeDataString(conn.Namespace) + "/secrets";
+    private static string ItemUrl(KubernetesConnection conn) => CollectionUrl(conn) + "/" + Uri.EscapeDataString(conn.SecretName);
+    private HttpClient CreateHttpClient(KubernetesConnection conn)
+    {
+        var handler = new HttpClientHandler
+        {
+            // AR-2: la validación TLS del API server depende de si CaCertPem está configurada (ver BuildTlsValidation).
+            ServerCertificateCustomValidationCallback = BuildTlsValidation(conn),
+        };
+        var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(100) };
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", conn.Token);
+        return http;
+    }
+
+    /// <summary>
+    /// AR-2: si <c>CaCertPem</c> está presente, valida el cert del API server contra esa CA (cadena armada con
+    /// <see cref="X509Chain"/>) y NO emite advertencia. Si está ausente, devuelve una validación que acepta todo pero
+    /// emite una advertencia a <see cref="WarnSink"/> UNA vez por cluster por proceso. La advertencia se activa cuando la
+    /// validación realmente corre (una por cada petición TLS); el <see cref="ConcurrentDictionary"/> <c>Warned</c> la
+    /// deduplica para que aparezca una sola vez por cluster por proceso.
+    /// </summary>
+    private static Func<HttpRequestMessage, X509Certificate2?, X509Chain?, SslPolicyErrors, bool> BuildTlsValidation(KubernetesConnection conn)
+    {
+        if (string.IsNullOrWhiteSpace(conn.CaCertPem))
+        {
+            return (_, cert, _, _) =>
+            {
+                if (Warned.TryAdd(conn.ApiServerUrl, 0))
+                {
+                    WarnSink($"Cluster Kubernetes '{conn.ApiServerUrl}' sin CA anclada: se acepta el certificado TLS del API server (postura de laboratorio, AR-2). Configurá 'caCertPem' para anclarlo.");
+                }
+
+                return true;
+            };
+        }
+
+        var ca = X509Certificate2.CreateFromPem(conn.CaCertPem);
+        return (_, serverCert, _, _) =>
+        {
+            if (serverCert is null)
+            {
+                return false;
+            }
+
+            using var chain = new X509Chain();
+            chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+            chain.ChainPolicy.CustomTrustStore.Add(ca);
+            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            using var serverCertForChain = new X509Certificate2(serverCert.RawData);
+            return chain.Build(serverCertForChain);
+        };
+    }
+    /// <summary>El Secret embebe los dos materiales en data, no en stringData.</summary>
+    private static async Task<JsonNode?> GetSecretNodeAsync(HttpClient http, KubernetesConnection conn, CancellationToken ct)
+    {
+        var resp = await http.GetAsync(ItemUrl(conn), ct);
+        if (resp.StatusCode == System.Net.HttpStatusCode.NotFound)
+        {
+            return null;
+        }
+
+        resp.EnsureSuccessStatusCode();
+        return JsonNode.Parse(await resp.Content.ReadAsStringAsync(ct));
+    }
+    private static string? DecodeData(JsonNode? secret, string key)
+    {
+        var encoded = secret?["data"]?[key]?.GetValue<string>();
+        return string.IsNullOrEmpty(encoded) ? null : Encoding.UTF8.GetString(Convert.FromBase64String(encoded));
+    }
+    private static string BuildSecretJson(KubernetesConnection conn, string certChainPem, string privateKeyPem, string? resourceVersion)
+    {
+        var metadata = new JsonObject { ["name"] = conn.SecretName, ["namespace"] = conn.Namespace };
+        if (resourceVersion is not null)
+        {
+            metadata["resourceVersion"] = resourceVersion; // 409 ante cualquier escritor concurrente (R3).
+        }
+
+        var body = new JsonObject
+        {
+            ["apiVersion"] = "v1",
+            ["kind"] = "Secret",
+            ["metadata"] = metadata,
+            ["type"] = "kubernetes.io/tls",
+            ["data"] = new JsonObject
+            {
+                ["tls.crt"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(certChainPem)),
+                ["tls.key"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(privateKeyPem)), // del lease AP1-C; NUNCA se loguea.
+            },
+        };
+        return body.ToJsonString();
+    }
+    public async Task<string?> GetSecretCertificatePemAsync(KubernetesConnection conn, CancellationToken ct)
+    {
+        using var http = CreateHttpClient(conn);
+        return DecodeData(await GetSecretNodeAsync(http, conn, ct), "tls.crt");
+    }
+
+    /// <summary>Crea el Secret vía POST; lo reemplaza vía PUT con el resourceVersion actual (R3).</summary>
+    public async Task UpsertTlsSecretAsync(KubernetesConnection conn, string certChainPem, string privateKeyPem, CancellationToken ct)
+    {
+        using var http = CreateHttpClient(conn);
+        var existing = await GetSecretNodeAsync(http, conn, ct);
+        if (existing is null)
+        {
+            using var content = new StringContent(BuildSecretJson(conn, certChainPem, privateKeyPem, null), Encoding.UTF8, "application/json");
+            (await http.PostAsync(CollectionUrl(conn), content, ct)).EnsureSuccessStatusCode();
+            return;
+        }
+
+        var resourceVersion = existing["metadata"]?["resourceVersion"]?.GetValue<string>();
+        using var put = new StringContent(BuildSecretJson(conn, certChainPem, privateKeyPem, resourceVersion), Encoding.UTF8, "application/json");
+        (await http.PutAsync(ItemUrl(conn), put, ct)).EnsureSuccessStatusCode();
+    }
+
+    /// <summary>Sidecar local de ClusterClientCertificateInformation: {existed, tls.crt, tls.key} en base64.</summary>
+    public async Task BackupSecretAsync(KubernetesConnection conn, CancellationToken ct)
+    {
+        using var http = CreateHttpClient(conn);
+        var existing = await GetSecretNodeAsync(http, conn, ct);
+        var sidecar = existing is null
+            ? new JsonObject { ["existed"] = false }
+            : new JsonObject
+            {
+                ["existed"] = true,
+                ["tls.crt"] = existing["data"]?["tls.crt"]?.GetValue<string>(),
+                ["tls.key"] = existing["data"]?["tls.key"]?.GetValue<string>(),
+            };
+        WriteRestricted(SidecarPath(conn), sidecar.ToJsonString());
+    }
+
+    /// <summary>Rollback R3: si no existía, borra el Secret; si existía, lo vuelve a crear.</summary>
+    public async Task RestoreSecretAsync(KubernetesConnection conn, CancellationToken ct)
+    {
+        var path = SidecarPath(conn);
+        if (!File.Exists(path))
+        {
+            return;
+        }
+
+        var sidecar = JsonNode.Parse(await File.ReadAllTextAsync(path, ct));
+        if (sidecar?["existed"]?.GetValue<bool>() != true)
+        {
+            await DeleteSecretAsync(conn, ct);
+            return;
+        }
+
+        var crt = sidecar["tls.crt"]?.GetValue<string>();
+        var key = sidecar["tls.key"]?.GetValue<string>();
+        if (crt is null || key is null)
+        {
+            return;
+        }
+
+        var certChainPem = Encoding.UTF8.GetString(Convert.FromBase64String(crt));
+        var privateKeyPem = Encoding.UTF8.GetString(Convert.FromBase64String(key));
+        await UpsertTlsSecretAsync(conn, certChainPem, privateKeyPem, ct);
+    }
+    private async Task DeleteSecretAsync(KubernetesConnection conn, CancellationToken ct)
+    {
+        using var http = CreateHttpClient(conn);
+        var resp = await http.DeleteAsync(ItemUrl(conn), ct);
+        if (resp.StatusCode == System.Net.HttpStatusCode.NotFound)
+        {
+            return;
+        }
+
+        resp.EnsureSuccessStatusCode();
+    }
+
+    /// <summary>Health-check barato: GET del namespace.</summary>
+    public async Task TestConnectionAsync(KubernetesConnection conn, CancellationToken ct)
+    {
+        using var http = CreateHttpClient(conn);
+        var url = conn.ApiServerUrl.TrimEnd('/') + "/api/v1/namespaces/" + Uri.EscapeDataString(conn.Namespace);
+        (await http.GetAsync(url, ct)).EnsureSuccessStatusCode();
+    }
+
+    /// <summary>Sidecar de backup FUERA del cluster (R1): ruta = <c>directorio de backups/hash(SecretId).json</c>.</summary>
+    private string SidecarPath(KubernetesConnection conn)
+    {
+        var secretId = $"{conn.ApiServerUrl}|{conn.Namespace}|{conn.SecretName}";
+        var fileName = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(secretId)));
+        return Path.Combine(_backupDir, fileName + ".json");
+    }
+    private void WriteRestricted(string path, string content)
+    {
+        Directory.CreateDirectory(_backupDir);
+        if (!OperatingSystem.IsWindows())
+        {
+            // Permisos restrictivos: solo el dueño. File.SetUnixFileMode no aplica en Windows.
+            using var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
+            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            using var writer = new StreamWriter(stream);
+            writer.Write(content);
+        }
+        else
+        {
+            File.WriteAllText(path, content);
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using System.Buffers.Binary;
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
+
+namespace ControlPlane.Core.Security;
+
+/// <summary>
+/// Immutable record compared by value; NotBeforeUtc and ExpiresAtUtc bound the public key's
+/// validity window.
+/// </summary>
+public sealed record AgentMessageSigningKeyDescriptor(
+    string Version,
+    string KeyId,
+    string Algorithm,
+    string PublicKeySpkiBase64,
+    DateTimeOffset NotBeforeUtc,
+    DateTimeOffset ExpiresAtUtc);
