@@ -1,4 +1,5 @@
 using Renci.SshNet;
+using ControlPlane.Core.Security;
 
 namespace Agent.Installers.Cisco;
 

@@ -97,7 +97,7 @@ public sealed class ApacheEndpointProvisioner(IFileReloadOps ops)
 
         // The marker is written before the vhost, so even if a later step fails UndoAsync can
         // still disable the module and remove whatever vhost file was written.
-        await ops.WriteFileAsync(markerPath, string.Join("\n", marker) + "\n", confine: false, ct);
+        await ops.WriteFileAsync(markerPath, string.Join("\n", marker) + "\n", restrictPermissions: false, ct);
 
         // An empty or whitespace-only chain file is treated as absent, so no
         // SSLCertificateChainFile line points at a file with nothing in it.
@@ -107,7 +107,7 @@ public sealed class ApacheEndpointProvisioner(IFileReloadOps ops)
         await ops.WriteFileAsync(
             vhostPath,
             VhostContent(hostname, port, files, needsListen: await NeedsListenAsync(port, ct), chainPresent),
-            confine: false,
+            restrictPermissions: false,
             ct);
 
         var enabledSite = await ops.RunProbeAsync("a2ensite " + vhostName + ".conf", ct);
@@ -121,7 +121,7 @@ public sealed class ApacheEndpointProvisioner(IFileReloadOps ops)
         // The site fact is only recorded after a2ensite succeeds, so UndoAsync never runs
         // a2dissite on a site this code did not enable.
         marker.Add(SiteEnabledByUs);
-        await ops.WriteFileAsync(markerPath, string.Join("\n", marker) + "\n", confine: false, ct);
+        await ops.WriteFileAsync(markerPath, string.Join("\n", marker) + "\n", restrictPermissions: false, ct);
 
         return true;
     }

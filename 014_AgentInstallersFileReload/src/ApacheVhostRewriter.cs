@@ -196,7 +196,7 @@ public sealed class ApacheVhostRewriter
                 resolved,
                 ApacheVhostTlsDirectives.Rewrite(
                     content, rewrite.Vhost.ConfigLine, certificateFile, certificateKeyFile, canonicalName),
-                executable: false,
+                restrictPermissions: false,
                 ct);
         }
     }
@@ -269,7 +269,7 @@ public sealed class ApacheVhostRewriter
         await _ops.WriteFileAsync(
             markerPath,
             string.Concat(edited.Select(f => $"vhost={f}\n")),
-            executable: false,
+            restrictPermissions: false,
             ct);
     }
 

@@ -162,7 +162,7 @@ public sealed record FileReloadConnection(
             Host: ManagementHost.Trim(),
             Port: port,
             Username: SshUsername.Trim(),
-            HostKey: SshHostKeyPin.Normalize(SshHostKeyFingerprint),
+            HostKeyFingerprint: SshHostKeyPin.Normalize(SshHostKeyFingerprint),
             Password: string.IsNullOrEmpty(SshPassword) ? null : SshPassword,
             PrivateKeyPem: string.IsNullOrWhiteSpace(SshPrivateKeyPem) ? null : SshPrivateKeyPem,
             PrivateKeyPassphrase: string.IsNullOrEmpty(SshPrivateKeyPassphrase) ? null : SshPrivateKeyPassphrase,

@@ -12,7 +12,7 @@ namespace Agent.Installers.FileReload;
 /// </summary>
 public sealed class FileReloadOps : IFileReloadOps
 {
-    private const string BackupSuffix = ".clmbak";
+    internal const string BackupSuffix = ".clmbak";
 
     public Task<string?> ReadThumbprintAsync(string certPath, CancellationToken ct)
     {

@@ -188,36 +188,32 @@ public sealed record CertificateBundleDeployment
     public bool PreferPowerShellBridge { get; }
 }
 
+/// <summary>
+/// What the agent returns for one command: success or an error code, the steps it ran and what the
+/// command reports. Handlers add their own facts with with-expressions on Ok or Fail.
+/// </summary>
 public sealed record AgentCommandResult
 {
-    /// <summary>
-    /// This builds the outcome in place, so it is subject to the same null check as passing an
-    /// outcome directly.
-    /// </summary>
-    public AgentCommandResult(
-        string status,
-        AgentCommandPhase phase,
-        string? errorMessage = null,
-        Utf8JsonPayload? resultPayload = null)
-        : this(new AgentCommandOutcome(status, phase, errorMessage, resultPayload))
+    public AgentCommandResult(bool success, string? error, IReadOnlyList<AgentStepResult> steps)
     {
+        Success = success;
+        Error = error;
+        Steps = steps ?? throw new ArgumentNullException(nameof(steps));
     }
 
-    public AgentCommandResult(AgentCommandOutcome outcome)
-    {
-        // A null outcome fails here with ArgumentNullException, so Outcome is never null
-        // afterwards and the forwarding properties below cannot throw.
-        Outcome = outcome ?? throw new ArgumentNullException(nameof(outcome));
-    }
+    public static AgentCommandResult Ok(params AgentStepResult[] steps) => new(true, null, steps);
 
-    public AgentCommandOutcome Outcome { get; }
+    public static AgentCommandResult Fail(string error, params AgentStepResult[] steps) => new(false, error, steps);
 
-    /// <summary>
-    /// These properties read through to Outcome rather than holding their own copies. Record
-    /// equality and with-expressions therefore act on the single Outcome value.
-    /// </summary>
-    public string Status => Outcome.Status;
-    public AgentCommandPhase Phase => Outcome.Phase;
-    public string? ErrorMessage => Outcome.ErrorMessage;
-    public Utf8JsonPayload? ResultPayload => Outcome.ResultPayload;
+    public bool Success { get; }
+    public string? Error { get; }
+    public IReadOnlyList<AgentStepResult> Steps { get; }
+    public string? PayloadJson { get; init; }
+    public string? BackupReference { get; init; }
+    public bool CheckpointVerified { get; init; }
+    public bool RollbackVerified { get; init; }
+    public bool RequiresManualIntervention { get; init; }
+    public string? ManualInterventionReason { get; init; }
+    public ObservedTargetEndpoint? ObservedEndpoint { get; init; }
+    public IReadOnlyList<string>? CoveredNamesWithoutTls { get; init; }
 }

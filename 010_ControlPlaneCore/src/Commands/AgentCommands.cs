@@ -18,7 +18,7 @@ public sealed record ReprofilePackageCommand(ReprofilePackageDescriptor Package)
     /// Activation is not a constructor parameter, so it keeps its default unless set in an
     /// initializer; it still counts in record equality.
     /// </summary>
-    public ReprofileActivationPlan Activation { get; init; }
+    public ReprofileActivationPlan? Activation { get; init; }
 }
 
 public sealed record EnumerateVmsCommand(string TypeCode, string ConnectionName) : AgentCommand
@@ -29,11 +29,11 @@ public sealed record PublishHttpChallengeCommand(string TargetType, string SiteN
 {
 }
 
-public sealed record SetTransportCommand(string Mode, AgentRelayTarget Relay) : AgentCommand
+public sealed record SetTransportCommand(string Mode, AgentRelayTarget? Relay) : AgentCommand
 {
 }
 
-public sealed record AgentStepResult(string StepName, bool Success, string Detail)
+public sealed record AgentStepResult(string StepName, bool Success, string? Detail = null)
 {
 }
 

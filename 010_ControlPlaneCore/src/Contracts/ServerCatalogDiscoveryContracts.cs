@@ -45,6 +45,10 @@ public sealed record RemoteCommandResult(
 /// </summary>
 public sealed class SshHostKeyMismatchException : Exception
 {
+    public SshHostKeyMismatchException(string host, string? presented, Exception? inner)
+        : base($"La clave de host de {host} no coincide con la huella fijada.", inner)
+        => PresentedFingerprint = presented;
+
     /// <summary>Huella que presentó el servidor, si hubo handshake.</summary>
     public string? PresentedFingerprint { get; }
 }

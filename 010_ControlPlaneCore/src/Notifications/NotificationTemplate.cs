@@ -23,7 +23,7 @@ public sealed partial class NotificationTemplateRenderer
 {
     public const int MaxSubjectTemplateLength = 300;
     public const int MaxBodyTemplateLength = 8000;
-    public const int MaxRenderedSubjectLength = 300;
+    public const int MaxRenderedSubjectLength = 600;
     public const int MaxRenderedBodyLength = 16000;
 
     /// <summary>
