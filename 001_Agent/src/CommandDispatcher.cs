@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using Agent.Challenges;
 using Agent.Handlers;
 using Agent.Installers;
 using Agent.Installers.Generic;

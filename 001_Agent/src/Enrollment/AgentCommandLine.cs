@@ -30,10 +30,10 @@ public static class AgentCommandLine
             var agentOptions = configuration.GetSection("Agent").Get<AgentOptions>() ?? new AgentOptions();
             AgentOptionsValidator.Validate(agentOptions);
 
-            var coordinator = new AgentHealthCheckCoordinator(
+            var health = new AgentHealthCheckCoordinator(
                 new AgentIdentityStore(AgentSecretStoreFactory.Create(agentOptions.VaultDirectory)),
                 new SignalRAgentHealthClient(NullLoggerFactory.Instance));
-            await coordinator.CheckAsync(agentOptions, ct);
+            await health.CheckAsync(agentOptions, ct);
             Console.WriteLine("Agent " + agentOptions.AgentId + " authenticated successfully over outbound mTLS.");
             return true;
         }

@@ -152,10 +152,10 @@ public sealed class SshExecutor : IRemoteExecutor
 
     private async Task<RemoteCommandResult> ExecuteAsync(string command, CancellationToken ct, bool? elevate = null, string? stdin = null)
     {
-        var elevated = elevate ?? endpoint.Privilege == RemotePrivilegeMode.Elevate;
-        // Passing elevate: false forces a plain shell even on an Elevate endpoint, and elevate:
-        // true only adds sudo when the endpoint is configured to Elevate.
-        var wrapped = elevated && endpoint.Privilege == RemotePrivilegeMode.Elevate
+        var elevated = elevate ?? endpoint.Privilege == RemotePrivilegeMode.Sudo;
+        // Passing elevate: false forces a plain shell even on a Sudo endpoint, and elevate:
+        // true only adds sudo when the endpoint is configured for Sudo.
+        var wrapped = elevated && endpoint.Privilege == RemotePrivilegeMode.Sudo
             // `-S` makes sudo read the password from stdin, so it never appears on the command
             // line; `-p ''` suppresses the prompt.
             ? "sudo -S -p '' -- /bin/sh -c " + Quote(command)
@@ -167,7 +167,7 @@ public sealed class SshExecutor : IRemoteExecutor
         var execution = cmd.ExecuteAsync(ct);
         // The sudo password goes first on stdin, ahead of any payload. With a null payload the
         // concatenation still sends just "password\n".
-        var input = elevated && endpoint.Privilege == RemotePrivilegeMode.Elevate
+        var input = elevated && endpoint.Privilege == RemotePrivilegeMode.Sudo
             ? (endpoint.Password is null ? stdin : endpoint.Password + "\n" + stdin)
             : stdin;
         if (input is not null)
