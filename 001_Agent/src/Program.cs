@@ -32,8 +32,19 @@ if (args != null && args.Length == 1 && args[0] == "--describe-package")
 }
 
 // Command-line verbs run and exit before any host or configuration is built.
-if (await AgentCommandLine.TryRunAsync(args, CancellationToken.None))
+// A refused verb (a missing confirmation, a wrong token, a custodian this host lacks) says why
+// and exits with 1, without a stack trace.
+try
 {
+    if (await AgentCommandLine.TryRunAsync(args, CancellationToken.None))
+    {
+        return;
+    }
+}
+catch (Exception ex) when (ex is not OperationCanceledException)
+{
+    Console.Error.WriteLine(ex.Message);
+    Environment.ExitCode = 1;
     return;
 }
 

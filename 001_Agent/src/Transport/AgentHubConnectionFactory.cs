@@ -54,7 +54,7 @@ public static class AgentHubConnectionFactory
     public static HubConnection Create(
         Uri hubUrl,
         X509Certificate2 identity,
-        IWebProxy proxy,
+        IWebProxy? proxy,
         bool automaticReconnect,
         bool trustDevServerCertificate = false)
     {
