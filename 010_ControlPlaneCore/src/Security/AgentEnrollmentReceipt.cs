@@ -6,4 +6,4 @@ namespace ControlPlane.Core.Security;
 public sealed record AgentRelayTarget(string RelayUrl,string TlsPinSha256);
 
 /// <summary>Non-secret enrolment result persisted locally after a successful relay exchange.</summary>
-public sealed record AgentEnrollmentReceipt(Guid AgentPublicId,AgentRelayTarget Relay);
+public sealed record AgentEnrollmentReceipt(Guid AgentPublicId,AgentRelayTarget? Relay);
