@@ -44,7 +44,7 @@ public sealed class CiscoIosNetconfClient : ICiscoIosNetconfClient
             // The script is XML-escaped so characters like < or & in it cannot alter the RPC
             // envelope.
             doc.LoadXml("""
-                <rpc xmlns="urn:ietf:params:xml:ns:netconf:base:1.0"><edit-config><target><running/></target><config><cli-config-data-block xmlns="http://cisco.com/ns/yang/ned/ios">
+                <rpc message-id="1" xmlns="urn:ietf:params:xml:ns:netconf:base:1.0"><edit-config><target><running/></target><config><cli-config-data-block xmlns="http://cisco.com/ns/yang/ned/ios">
                 """ + SecurityElement.Escape(script.ToString()!) + """
                 </cli-config-data-block></config></edit-config></rpc>
                 """);

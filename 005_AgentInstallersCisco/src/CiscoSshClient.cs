@@ -42,8 +42,10 @@ public sealed class CiscoSshClient : ICiscoSshClient
             SendLine("quit");
             SendLine("end");
             SendLine("write memory");
-            // A cancellation during this wait throws, and the session is still disconnected.
-            await Task.Delay(500, ct);
+            // The device logs out on "exit" only after running every line above; the read ends when it
+            // closes the session. A cancellation during this wait throws, and the session is still disconnected.
+            SendLine("exit");
+            await shell.CopyToAsync(Stream.Null, ct).WaitAsync(ct);
         }
         finally { client.Disconnect(); }
     }
