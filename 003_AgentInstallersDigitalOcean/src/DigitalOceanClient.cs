@@ -24,7 +24,7 @@ public sealed class DigitalOceanClient : IDigitalOceanClient
     /// </summary>
     private static HttpClient Http(DigitalOceanConnection conn) => new()
     {
-        BaseAddress = new Uri(BaseAddress),
+        BaseAddress = new Uri(conn.ApiBaseUrl ?? BaseAddress),
         Timeout = TimeSpan.FromSeconds(100),
         DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("Bearer", conn.ApiToken) },
     };
