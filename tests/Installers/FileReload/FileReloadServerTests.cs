@@ -82,7 +82,7 @@ public sealed class FileReloadServerTests
 
     private static string Reload(string type) => type switch
     {
-        "Apache" => "apache2ctl graceful && sleep 1",
+        "Apache" => "apache2ctl graceful && sleep 2",
         "Nginx" => "nginx -s reload && sleep 1",
         _ => $"haproxy -D -f {D}/haproxy/haproxy.cfg -p {D}/haproxy/haproxy.pid -sf $(cat {D}/haproxy/haproxy.pid)",
     };
