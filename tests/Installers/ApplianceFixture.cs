@@ -1,5 +1,4 @@
-using System.Net;
-using System.Net.Sockets;
+using Agent.Tests;
 using Appliances.StandIn;
 using ControlPlane.Core.Contracts;
 using ControlPlane.Core.Contracts.Models;
@@ -17,7 +16,7 @@ public sealed class ApplianceFixture : IAsyncLifetime
     public const string Collection = "appliance stand-in", User = "admin", Password = "adminpw", Token = "tok3n";
     private WebApplication? app;
 
-    public Dictionary<string, int> Ports { get; } = new[] { "F5", "NetScaler", "PaloAlto", "DigitalOcean" }.ToDictionary(f => f, _ => FreePort());
+    public Dictionary<string, int> Ports { get; } = new[] { "F5", "NetScaler", "PaloAlto", "DigitalOcean" }.ToDictionary(f => f, _ => ChildProcesses.FreePort());
 
     /// <summary>host:port of the HTTPS management API.</summary>
     public string Host { get; private set; } = "";
@@ -78,16 +77,6 @@ public sealed class ApplianceFixture : IAsyncLifetime
         Assert.True((await sut.VerifyAsync(site, new("", cert.Sha256), default)).Success);
         await sut.RollbackAsync(site, backup, default);
         Assert.True((await sut.VerifyAsync(site, new("", before!), default)).Success);
-    }
-
-    /// <summary>A loopback port that is free when asked.</summary>
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }
 

@@ -17,7 +17,7 @@ public sealed class AwsAcmInstallerTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var url = $"http://127.0.0.1:{ApplianceFixture.FreePort()}/";
+        var url = $"http://127.0.0.1:{Agent.Tests.ChildProcesses.FreePort()}/";
         moto = Process.Start(new ProcessStartInfo("moto_server", ["-H", "127.0.0.1", "-p", new Uri(url).Port.ToString()])
             { RedirectStandardOutput = true, RedirectStandardError = true })!;
         Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL", url);

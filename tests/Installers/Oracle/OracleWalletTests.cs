@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-
 namespace Agent.Installers.Tests;
 
 /// <summary>
@@ -11,7 +8,7 @@ public sealed class OracleWalletTests : IAsyncLifetime
 {
     private static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
     private readonly string wallet = Directory.CreateTempSubdirectory("wallet-").FullName;
-    private readonly int port = FreePort();
+    private readonly int port = Agent.Tests.ChildProcesses.FreePort();
 
     /// <summary>Puts a folder holding only a link to stubs/orapki first on this process's PATH, once.</summary>
     static OracleWalletTests()
@@ -65,12 +62,5 @@ public sealed class OracleWalletTests : IAsyncLifetime
 
         Assert.True(result is { Success: false, RollbackVerified: true }, result.Error);
         Assert.Equal(old, await AgentJobs.ServedAsync(port));
-    }
-
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }
