@@ -220,7 +220,7 @@ public sealed class AesGcmFileSecretStore : ISecretStore
             UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
     }
 
-    private static void WriteNewRestrictedFile(string path, byte[] contents)
+    internal static void WriteNewRestrictedFile(string path, byte[] contents)
     {
         using var stream = OpenNewRestrictedFile(path);
         stream.Write(contents);

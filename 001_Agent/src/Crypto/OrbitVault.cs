@@ -110,7 +110,7 @@ public sealed class OrbitVault : IAttributedSecretStore
                     }
                     var temp = TempFor(entry);
                     staged.Add((temp, SafePath(entry)));
-                    WriteNewRestrictedFile(temp, Seal(entry, plain, newKey));
+                    AesGcmFileSecretStore.WriteNewRestrictedFile(temp, Seal(entry, plain, newKey));
                     CryptographicOperations.ZeroMemory(plain);
                 }
                 WriteAtomic(SafePath(MasterKeyName), protector.Protect(newKey));
@@ -318,7 +318,7 @@ public sealed class OrbitVault : IAttributedSecretStore
             var temp = TempFor(MasterKeyName);
             try
             {
-                WriteNewRestrictedFile(temp, protector.Protect(fresh));
+                AesGcmFileSecretStore.WriteNewRestrictedFile(temp, protector.Protect(fresh));
                 File.Move(temp, keyPath, overwrite: false);
                 WriteText(ProtectionName, protector.ProtectionLevel);
                 WriteText(GenerationName, "1");
@@ -398,7 +398,7 @@ public sealed class OrbitVault : IAttributedSecretStore
         var temp = TempFor(Path.GetFileName(path));
         try
         {
-            WriteNewRestrictedFile(temp, contents);
+            AesGcmFileSecretStore.WriteNewRestrictedFile(temp, contents);
             File.Move(temp, path, overwrite: true);
         }
         finally
@@ -417,22 +417,6 @@ public sealed class OrbitVault : IAttributedSecretStore
         var owner = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute;
         Directory.CreateDirectory(directory, owner);
         File.SetUnixFileMode(directory, owner);
-    }
-
-    private static void WriteNewRestrictedFile(string path, byte[] contents)
-    {
-        // En Windows se hereda el ACL de la carpeta.
-        using var stream = OperatingSystem.IsWindows()
-            ? new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None)
-            : new FileStream(path, new FileStreamOptions
-            {
-                Mode = FileMode.CreateNew,
-                Access = FileAccess.Write,
-                Share = FileShare.None,
-                UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite,
-            });
-        stream.Write(contents);
-        stream.Flush(flushToDisk: true);
     }
 
     private string SafePath(string fileName)
