@@ -55,6 +55,7 @@ app.MapPost("/commands/{agentId:guid}", async (Guid agentId, bool? queue, HttpRe
     StandInControlPlane plane, IHubContext<AgentHub> hub, CancellationToken ct) =>
 {
     if (plane.Find(agentId) is not { } agent) return Error(404, "AGENT_UNKNOWN");
+    if (agent.TunnelDisabled) return Error(409, "AGENT_TUNNEL_DISABLED");
     AgentCommand command;
     try
     {
@@ -103,19 +104,26 @@ app.MapPost("/commands/{agentId:guid}", async (Guid agentId, bool? queue, HttpRe
     }
 });
 
-// The kill switch: tells the agent's live connection to shut its tunnel.
+// The kill switch: disables the agent's tunnel until DELETE lifts it, and tells its live connection to shut it.
 app.MapPost("/tunnel-shutdown/{agentId:guid}", async (Guid agentId, StandInControlPlane plane, IHubContext<AgentHub> hub) =>
 {
     if (plane.Find(agentId) is not { } agent) return Error(404, "AGENT_UNKNOWN");
-    if (agent.ConnectionId is not { } connectionId) return Error(409, "AGENT_NOT_CONNECTED");
-    await hub.Clients.Client(connectionId).SendAsync("TunnelShutdown");
+    agent.TunnelDisabled = true;
+    if (agent.ConnectionId is { } connectionId) await hub.Clients.Client(connectionId).SendAsync("TunnelShutdown");
     return Results.Accepted();
+});
+
+app.MapDelete("/tunnel-shutdown/{agentId:guid}", (Guid agentId, StandInControlPlane plane) =>
+{
+    if (plane.Find(agentId) is not { } agent) return Error(404, "AGENT_UNKNOWN");
+    agent.TunnelDisabled = false;
+    return Results.NoContent();
 });
 
 // Not under /agents: GET /agents is the hub's own transport endpoint.
 app.MapGet("/enrolled", (StandInControlPlane plane) => plane.Agents.Select(a => new
 {
-    a.AgentPublicId, a.Name, Connected = a.ConnectionId is not null, Transport = a.Transport?.Mode, a.OfflineQueue,
+    a.AgentPublicId, a.Name, Connected = a.ConnectionId is not null, a.TunnelDisabled, Transport = a.Transport?.Mode, a.OfflineQueue,
     a.HostProfile, QueuedCommands = a.Queue.Count, a.ActivationReports,
 }));
 

@@ -23,6 +23,8 @@ public sealed class AgentRecord(Guid agentPublicId, string identityKeyId, string
     public AgentTransportDescriptor? Transport { get; set; }
     public AgentHostProfileDescriptor? HostProfile { get; set; }
     public bool OfflineQueue { get; set; }
+    /// <summary>Set by the kill switch until a person lifts it: registration is refused and no command is routed.</summary>
+    public bool TunnelDisabled { get; set; }
     /// <summary>Leases waiting for PullQueuedCommands and their signed result.</summary>
     public List<AgentQueuedCommandLease> Queue { get; } = [];
     public List<AgentReprofileActivationReport> ActivationReports { get; } = [];
@@ -83,6 +85,7 @@ public sealed class StandInControlPlane(StandInSettings settings, ILogger<StandI
     {
         var now = DateTimeOffset.UtcNow;
         if (!Guid.TryParse(agentId, out var id) || id != record.AgentPublicId) throw new StandInException("AGENT_IDENTITY_MISMATCH");
+        if (record.TunnelDisabled) throw new StandInException("AGENT_TUNNEL_DISABLED");
         if (commandProtocol != AgentMessageProtocol.Version) throw new StandInException("AGENT_COMMAND_PROTOCOL_UNSUPPORTED");
         // Results must be signed by the identity certificate's own key.
         if (!AgentMessageProtocol.IsValidDescriptor(resultSigningKey, now) ||

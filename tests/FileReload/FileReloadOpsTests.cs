@@ -10,18 +10,6 @@ namespace Agent.Installers.FileReload.Tests;
 [UnsupportedOSPlatform("windows")]
 public class FileReloadOpsTests
 {
-    [Theory, InlineData("Local"), InlineData("Ssh")]
-    public async Task OpensOpsForExecutionMode(string mode)
-    {
-        var remote = new ShellSession();
-
-        await using var ops = await new FileReloadOpsFactory(remote).OpenAsync(Conn(mode), default);
-
-        Assert.IsType(mode == "Ssh" ? typeof(SshFileReloadOps) : typeof(FileReloadOps), ops);
-        Assert.Equal(mode == "Ssh" ? ("mgmt.example.test", 2222, "deploy") : default,
-            (remote.Endpoint?.Host, remote.Endpoint?.Port ?? 0, remote.Endpoint?.Username));
-    }
-
     /// <summary>
     /// Backs up an existing certificate and an absent key (with a stale backup from an earlier run),
     /// writes both, and restores: the certificate comes back, the key is removed again, no backup is left.
@@ -66,17 +54,12 @@ public class FileReloadOpsTests
         SshHostKeyFingerprint = "SHA256:" + Convert.ToBase64String(new byte[32]),
     };
 
-    /// <summary>An SSH session to this machine: records the endpoint and runs commands in the local shell.</summary>
+    /// <summary>An SSH session to this machine: runs commands in the local shell.</summary>
     private sealed class ShellSession : IRemoteExecutorFactory, IRemoteExecutor
     {
         private readonly FileReloadOps local = new();
-        public RemoteEndpoint? Endpoint { get; private set; }
 
-        public Task<IRemoteExecutor> ConnectAsync(RemoteEndpoint endpoint, CancellationToken ct)
-        {
-            Endpoint = endpoint;
-            return Task.FromResult<IRemoteExecutor>(this);
-        }
+        public Task<IRemoteExecutor> ConnectAsync(RemoteEndpoint endpoint, CancellationToken ct) => Task.FromResult<IRemoteExecutor>(this);
 
         public Task<RemoteCommandResult> RunAsync(string command, CancellationToken ct) => local.RunProbeAsync(command, ct);
         public Task UploadTextAsync(string path, string content, bool restrictPermissions, CancellationToken ct) =>

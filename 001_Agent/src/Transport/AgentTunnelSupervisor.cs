@@ -22,8 +22,8 @@ public enum AgentEpisodeOutcome
 }
 
 /// <summary>
-/// Runs the agent's episodes one after another until the host stops. An order reopens at once; any
-/// other ending reopens after the <see cref="RelayReconnectSchedule"/> delay, which grows with each
+/// Runs the agent's episodes one after another until the host stops. An order reopens at once and
+/// starts the count of failed episodes afresh; any other ending reopens after the <see cref="RelayReconnectSchedule"/> delay, which grows with each
 /// episode that did not last and starts again after one that did. A transport on trial is committed
 /// once its episode has lasted <see cref="StableEpisode"/>, and rolled back when its episode fails
 /// before that.
@@ -66,6 +66,7 @@ public sealed class AgentTunnelSupervisor(
 
             if (outcome == AgentEpisodeOutcome.ClosedByOrder)
             {
+                failures = 0;
                 continue;
             }
             // A kill switch proves nothing against the transport; an error or an ending before the

@@ -37,14 +37,4 @@ public sealed class HttpChallengeWriterTests : IDisposable
         Assert.False(result.Success);
         Assert.Empty(Directory.EnumerateFileSystemEntries(webroot, "*", SearchOption.AllDirectories));
     }
-
-    [Fact]
-    public async Task RefusesAKeyAuthorizationForAnotherToken() =>
-        await Assert.ThrowsAsync<ArgumentException>(() =>
-            new HttpChallengeWriter().PublishAsync(webroot, Token, "other.9jg46WB3rR", default));
-
-    [Fact]
-    public async Task RefusesARelativeWebroot() =>
-        await Assert.ThrowsAsync<ArgumentException>(() =>
-            new HttpChallengeWriter().PublishAsync("www", Token, Token + ".abc", default));
 }

@@ -37,12 +37,13 @@ public sealed class AgentTunnelSupervisorTests : IDisposable
     private static Func<Task<AgentEpisodeOutcome>> Returns(AgentEpisodeOutcome outcome) => () => Task.FromResult(outcome);
 
     [Fact]
-    public async Task EndedEpisodesAreReopenedAfterAGrowingDelayAndAnOrderAtOnce()
+    public async Task EndedEpisodesAreReopenedAfterAGrowingDelayAndAnOrderAtOnceWithTheCountAfresh()
     {
         var delays = await SuperviseAsync(new TransportTrial(files.ConfigPath), new TaskCompletionSource().Task,
-            Returns(AgentEpisodeOutcome.Ended), Returns(AgentEpisodeOutcome.ClosedByOrder), Returns(AgentEpisodeOutcome.Ended));
+            Returns(AgentEpisodeOutcome.Ended), Returns(AgentEpisodeOutcome.Ended), Returns(AgentEpisodeOutcome.ClosedByOrder),
+            Returns(AgentEpisodeOutcome.Ended));
 
-        Assert.Equal([TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(10)], delays);
+        Assert.Equal([TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(2)], delays);
     }
 
     [Fact]
