@@ -124,7 +124,7 @@ app.MapDelete("/tunnel-shutdown/{agentId:guid}", (Guid agentId, StandInControlPl
 app.MapGet("/enrolled", (StandInControlPlane plane) => plane.Agents.Select(a => new
 {
     a.AgentPublicId, a.Name, Connected = a.ConnectionId is not null, a.TunnelDisabled, Transport = a.Transport?.Mode, a.OfflineQueue,
-    a.HostProfile, QueuedCommands = a.Queue.Count, a.ActivationReports,
+    a.HostProfile, CredentialKeyId = a.CredentialKey?.KeyId, QueuedCommands = a.Queue.Count, a.ActivationReports,
 }));
 
 // Reprofile packages (and their ".p7s" signatures) from the Packages folder, by plain file name.

@@ -8,12 +8,15 @@ namespace Agent.Tests;
 /// Programs of this test's output folder (clm-agent and the stand-ins) run as child processes in a folder of
 /// their own; all are killed and the folder removed at the end.
 /// </summary>
-internal sealed class ChildProcesses : IDisposable
+public sealed class ChildProcesses : IDisposable
 {
     public static readonly TimeSpan Bound = TimeSpan.FromSeconds(90);
     private readonly List<Process> processes = [];
 
     public string Root { get; } = Directory.CreateTempSubdirectory("agent-e2e-").FullName;
+
+    /// <summary>Environment variables set for every process started after they are added.</summary>
+    public Dictionary<string, string> Environment { get; } = [];
 
     public static int FreePort()
     {
@@ -30,6 +33,7 @@ internal sealed class ChildProcesses : IDisposable
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root,
         };
+        foreach (var (name, value) in Environment) info.Environment[name] = value;
         info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, assembly));
         foreach (var arg in args) info.ArgumentList.Add(arg);
         var process = Process.Start(info)!;

@@ -1,6 +1,11 @@
+using System.Text.Json;
+using Agent.Handlers;
 using Agent.Installers.Iis;
+using Agent.Security;
+using ControlPlane.Core.Commands;
 using ControlPlane.Core.Contracts;
 using ControlPlane.Core.Contracts.Models;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Agent.Installers.Tests;
 
@@ -79,14 +84,19 @@ public sealed class IisInstallerTests
         Assert.Equal(["OLD1"], iis.Store.Keys);
     }
 
+    /// <summary>enumerateEndpoints as the agent joins it: its handler over the registered IIS installer.</summary>
     [Fact]
-    public async Task EnumerateReportsTheHostBindingAheadOfEmptyHostOnes()
+    public async Task EnumerateEndpointsReportsTheHostBindingAheadOfEmptyHostOnes()
     {
         iis.Bindings.Add(new("Fallback", "", 443, "OLD1"));
-        var named = await Sut.EnumerateAsync(new TargetEndpointQuery("WWW.example.com.", 443), default);
-        var other = await Sut.EnumerateAsync(new TargetEndpointQuery("api.example.com", 443), default);
-        Assert.Equal([new EnumeratedTargetEndpoint("Default", "WWW.example.com.", 443)], named);
-        Assert.Equal([new EnumeratedTargetEndpoint("Fallback", "api.example.com", 443)], other);
+        var handler = new ServiceCollection().AddSelectedAgentPlugins().AddSingleton<IIisBindingEnumerator>(iis)
+            .AddSingleton<ISecretStore>(new AgentJobs()).AddSingleton<SecretLeaseBroker>()
+            .AddSingleton<EnumerateTargetEndpointsHandler>().BuildServiceProvider().GetRequiredService<EnumerateTargetEndpointsHandler>();
+        async Task<EnumeratedTargetEndpoint[]> Enumerate(string host) => JsonSerializer.Deserialize<EnumeratedTargetEndpoint[]>(
+            (await handler.HandleAsync(new EnumerateTargetEndpointsCommand("IIS", host, 443), default)).PayloadJson!)!;
+
+        Assert.Equal([new EnumeratedTargetEndpoint("Default", "WWW.example.com.", 443)], await Enumerate("WWW.example.com."));
+        Assert.Equal([new EnumeratedTargetEndpoint("Fallback", "api.example.com", 443)], await Enumerate("api.example.com"));
     }
 
     [Fact]
