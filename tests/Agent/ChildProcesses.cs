@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 
 namespace Agent.Tests;
 
@@ -76,6 +77,19 @@ public sealed class ChildProcesses : IDisposable
         process.StandardInput.Close();
         await process.WaitForExitAsync().WaitAsync(Bound);
         return (process.ExitCode, await output + await error);
+    }
+
+    /// <summary>Runs clm-agent enroll with the hub at <paramref name="hub"/>, its vault beside <paramref name="config"/>.</summary>
+    public Task<(int Code, string Output)> EnrollAsync(Uri hub, string token, string config) => RunAgentAsync(token, "enroll",
+        "--gateway", hub.AbsoluteUri, "--name", "web1", "--vault-directory", Path.ChangeExtension(config, "vault"),
+        "--configuration", config, "--dev-trust-server", "--token-stdin");
+
+    /// <summary>Enrolls with the stand-ins' token and answers the agent id written to <paramref name="config"/>.</summary>
+    public async Task<Guid> EnrollAsync(Uri hub, string config)
+    {
+        var enroll = await EnrollAsync(hub, "s3cret", config);
+        Assert.True(enroll.Code == 0, enroll.Output);
+        return JsonDocument.Parse(File.ReadAllText(config)).RootElement.GetProperty("Agent").GetProperty("AgentId").GetGuid();
     }
 
     public void Dispose()

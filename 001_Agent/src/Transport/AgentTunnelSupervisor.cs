@@ -23,10 +23,10 @@ public enum AgentEpisodeOutcome
 
 /// <summary>
 /// Runs the agent's episodes one after another until the host stops. An order reopens at once and
-/// starts the count of failed episodes afresh; any other ending reopens after the <see cref="RelayReconnectSchedule"/> delay, which grows with each
-/// episode that did not last and starts again after one that did. A transport on trial is committed
-/// once its episode has lasted <see cref="StableEpisode"/>, and rolled back when its episode fails
-/// before that.
+/// starts the count of failed episodes afresh; any other ending reopens after the
+/// <see cref="RelayReconnectSchedule"/> delay, which grows with each episode that did not last and
+/// starts again after one that did. A transport on trial is committed once its episode has lasted
+/// <see cref="StableEpisode"/>, and rolled back when its episode fails before that.
 /// </summary>
 public sealed class AgentTunnelSupervisor(
     Func<CancellationToken, Task<AgentEpisodeOutcome>> episode,

@@ -37,9 +37,7 @@ public sealed class AgentService : IAsyncLifetime
         Http.BaseAddress = new Uri($"https://{urls[0]}/");
         Packages = new Uri($"http://{urls[1]}/packages/");
         var config = Path.Combine(Children.Root, "agent.runtime.json");
-        var enroll = await EnrollAsync("s3cret", config);
-        Assert.True(enroll.Code == 0, enroll.Output);
-        AgentId = JsonDocument.Parse(File.ReadAllText(config)).RootElement.GetProperty("Agent").GetProperty("AgentId").GetGuid();
+        AgentId = await Children.EnrollAsync(Hub, config);
         var health = await Children.RunAgentAsync(null, "health-check", "--runtime-config", config);
         Assert.True(health.Code == 0 && health.Output.Contains(AgentId.ToString()), health.Output);
 
@@ -51,9 +49,7 @@ public sealed class AgentService : IAsyncLifetime
         await WaitUntilAsync(a => a.GetProperty("connected").GetBoolean(), "The agent service did not connect.");
     }
 
-    public Task<(int Code, string Output)> EnrollAsync(string token, string config) => Children.RunAgentAsync(token, "enroll",
-        "--gateway", new Uri(Http.BaseAddress!, "agents").AbsoluteUri, "--name", "web1",
-        "--vault-directory", Path.ChangeExtension(config, "vault"), "--configuration", config, "--dev-trust-server", "--token-stdin");
+    public Uri Hub => new(Http.BaseAddress!, "agents");
 
     /// <summary>Sends one command (its fields as JSON) and answers the verified result, or the stand-in's refusal.</summary>
     public async Task<JsonElement> SendAsync(string type, object fields, bool queue = false)
@@ -68,24 +64,25 @@ public sealed class AgentService : IAsyncLifetime
     public static JsonElement Payload(JsonElement result) => JsonDocument.Parse(result.GetProperty("payloadJson").GetString()!).RootElement;
 
     /// <summary>The stand-in's record of the agent, as /enrolled lists it.</summary>
-    public async Task<JsonElement> RecordAsync() => JsonDocument.Parse(await Http.GetStringAsync("enrolled")).RootElement
-        .EnumerateArray().Single(a => a.GetProperty("agentPublicId").GetGuid() == AgentId);
+    public static async Task<JsonElement> RecordAsync(HttpClient http, Guid agentId) => JsonDocument.Parse(await http.GetStringAsync("enrolled"))
+        .RootElement.EnumerateArray().Single(a => a.GetProperty("agentPublicId").GetGuid() == agentId);
 
-    public async Task WaitUntilAsync(Func<JsonElement, bool> check, string failure)
+    public static async Task WaitUntilAsync(HttpClient http, Guid agentId, Func<JsonElement, bool> check, string failure)
     {
-        for (var deadline = DateTime.UtcNow + ChildProcesses.Bound; !check(await RecordAsync()); await Task.Delay(200))
+        for (var deadline = DateTime.UtcNow + ChildProcesses.Bound; !check(await RecordAsync(http, agentId)); await Task.Delay(200))
             Assert.True(DateTime.UtcNow < deadline, failure);
     }
 
-    public Task DisposeAsync()
+    public Task<JsonElement> RecordAsync() => RecordAsync(Http, AgentId);
+
+    public Task WaitUntilAsync(Func<JsonElement, bool> check, string failure) => WaitUntilAsync(Http, AgentId, check, failure);
+
+    public async Task DisposeAsync()
     {
         // The site's TLS server runs detached from the script that started it.
-        if (File.Exists(Path.Combine(SiteFolder, "server.pid")))
-            try { System.Diagnostics.Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(SiteFolder, "server.pid")))).Kill(); }
-            catch (ArgumentException) { }
+        await AgentJobs.ReloadAsync($"kill $(cat '{SiteFolder}/server.pid') 2>/dev/null || true");
         Children.Dispose();
         Http.Dispose();
-        return Task.CompletedTask;
     }
 }
 
@@ -105,7 +102,7 @@ public sealed class ControlPlaneEndToEndTests(AgentService agent) : IClassFixtur
     public async Task WrongTokenIsRefusedAndNothingIsWritten()
     {
         var config = Path.Combine(agent.Children.Root, "other.runtime.json");
-        var enroll = await agent.EnrollAsync("wrong", config);
+        var enroll = await agent.Children.EnrollAsync(agent.Hub, "wrong", config);
 
         Assert.Equal(1, enroll.Code);
         Assert.Contains("ENROLLMENT_TOKEN_INVALID", enroll.Output);

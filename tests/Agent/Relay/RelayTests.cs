@@ -67,7 +67,7 @@ public sealed class RelayEndToEndTests : IDisposable
         var hubPort = ChildProcesses.FreePort();
         var (url, pin) = await children.StartRelayAsync($"127.0.0.1:{hubPort}");
         await StartControlPlaneAsync($"https://127.0.0.1:{hubPort}", "--RelayUrl", url.AbsoluteUri, "--RelayTlsPinSha256", pin);
-        var agentId = await EnrollAsync();
+        var agentId = await children.EnrollAsync(new Uri(http.BaseAddress!, "agents"), Config);
         Assert.Equal("OrbitRelay", Relay().Mode);
         var health = await children.RunAgentAsync(null, "health-check", "--runtime-config", Config);
         Assert.True(health.Code == 0, health.Output);
@@ -85,7 +85,7 @@ public sealed class RelayEndToEndTests : IDisposable
     {
         await StartControlPlaneAsync("https://127.0.0.1:0");
         var (url, pin) = await children.StartRelayAsync(http.BaseAddress!.Authority);
-        var agentId = await EnrollAsync();
+        var agentId = await children.EnrollAsync(new Uri(http.BaseAddress!, "agents"), Config);
         await children.StartAndReadAsync("clm-agent.dll", [], "--runtime-config", Config);
         await WaitUntilRegisteredAsync(agentId, "DirectMtls", trialPending: false);
 
@@ -115,15 +115,6 @@ public sealed class RelayEndToEndTests : IDisposable
         http.BaseAddress = new Uri((await children.StartAndReadAsync("ControlPlane.StandIn.dll", ["Now listening on: "],
             ["--urls", url, "--Token", "s3cret", .. settings]))[0] + "/");
 
-    private async Task<Guid> EnrollAsync()
-    {
-        var enroll = await children.RunAgentAsync("s3cret", "enroll", "--gateway", new Uri(http.BaseAddress!, "agents").AbsoluteUri,
-            "--name", "web1", "--vault-directory", Path.Combine(children.Root, "vault"), "--configuration", Config,
-            "--dev-trust-server", "--token-stdin");
-        Assert.True(enroll.Code == 0, enroll.Output);
-        return JsonDocument.Parse(File.ReadAllText(Config)).RootElement.GetProperty("Agent").GetProperty("AgentId").GetGuid();
-    }
-
     /// <summary>
     /// The agent closes its episode as soon as the order is carried out, which may cut off the order's own
     /// result; the order's effect is what the caller checks.
@@ -135,15 +126,8 @@ public sealed class RelayEndToEndTests : IDisposable
     }
 
     /// <summary>Waits until the hub lists the agent connected over <paramref name="mode"/>, declaring the trial as given.</summary>
-    private async Task WaitUntilRegisteredAsync(Guid agentId, string mode, bool trialPending)
-    {
-        for (var deadline = DateTime.UtcNow + ChildProcesses.Bound; ; await Task.Delay(200))
-        {
-            var agents = JsonDocument.Parse(await http.GetStringAsync("enrolled")).RootElement.EnumerateArray();
-            if (agents.Any(a => a.GetProperty("agentPublicId").GetGuid() == agentId && a.GetProperty("connected").GetBoolean()
-                && a.GetProperty("transport").GetString() == mode
-                && a.GetProperty("hostProfile").GetProperty("transportTrialPending").GetBoolean() == trialPending)) return;
-            Assert.True(DateTime.UtcNow < deadline, $"The agent did not register over {mode} (trial pending: {trialPending}).");
-        }
-    }
+    private Task WaitUntilRegisteredAsync(Guid agentId, string mode, bool trialPending) => AgentService.WaitUntilAsync(http, agentId,
+        a => a.GetProperty("connected").GetBoolean() && a.GetProperty("transport").GetString() == mode
+            && a.GetProperty("hostProfile").GetProperty("transportTrialPending").GetBoolean() == trialPending,
+        $"The agent did not register over {mode} (trial pending: {trialPending}).");
 }
