@@ -10,11 +10,11 @@ using System.Text.Json.Nodes;
 namespace Agent.Installers.Kubernetes;
 
 /// <summary>Implementación del cliente K8s vía REST directo con System.Net.Http (~120 LOC).</summary>
-/// <remarks>AR-2 (Seguridad Alta — cumplida por diseño y documentada): la postura por defecto es laboratorio/waivered.
+/// <remarks>AR-2 (Seguridad Alta — cumplida por diseño y documentada): el API server siempre se autentica.
 /// Cuando la conexión trae <c>CaCertPem</c>, TODAS las peticiones TLS al API server validan contra ese CA (sin
-/// advertencia). Si <c>CaCertPem</c> es null/vacío, se acepta el certificado del API server SIN verificar (escape para
-/// laboratorio, como la postura TLS del agente) y se emite una advertencia explícita a stderr UNA sola vez por cluster
-/// por proceso. Recomendado para producción: configurar la CA del cluster en la conexión para mitigar MITM.</remarks>
+/// advertencia) y el nombre del host. Si <c>CaCertPem</c> es null/vacío, el certificado del API server se valida contra
+/// las raíces del sistema (como la postura TLS del agente) y se emite una advertencia explícita a stderr UNA sola vez
+/// por cluster por proceso. Recomendado para producción: configurar la CA del cluster en la conexión.</remarks>
 public sealed class KubernetesClient : IKubernetesClient
 {
     /// <summary>Sink de advertencias. El daemon puede asignarlo a su logger; por defecto escribe a stderr.</summary>
@@ -45,30 +45,31 @@ public sealed class KubernetesClient : IKubernetesClient
 
     /// <summary>
     /// AR-2: si <c>CaCertPem</c> está presente, valida el cert del API server contra esa CA (cadena armada con
-    /// <see cref="X509Chain"/>) y NO emite advertencia. Si está ausente, devuelve una validación que acepta todo pero
-    /// emite una advertencia a <see cref="WarnSink"/> UNA vez por cluster por proceso. La advertencia se activa cuando la
-    /// validación realmente corre (una por cada petición TLS); el <see cref="ConcurrentDictionary"/> <c>Warned</c> la
-    /// deduplica para que aparezca una sola vez por cluster por proceso.
+    /// <see cref="X509Chain"/>), exige que el nombre del host coincida y NO emite advertencia. Si está ausente, valida
+    /// contra las raíces del sistema y emite una advertencia a <see cref="WarnSink"/> UNA vez por cluster por proceso.
+    /// La advertencia se activa cuando la validación realmente corre (una por cada petición TLS); el
+    /// <see cref="ConcurrentDictionary"/> <c>Warned</c> la deduplica para que aparezca una sola vez por cluster por proceso.
     /// </summary>
     private static Func<HttpRequestMessage, X509Certificate2?, X509Chain?, SslPolicyErrors, bool> BuildTlsValidation(KubernetesConnection conn)
     {
         if (string.IsNullOrWhiteSpace(conn.CaCertPem))
         {
-            return (_, cert, _, _) =>
+            return (_, cert, _, errors) =>
             {
                 if (Warned.TryAdd(conn.ApiServerUrl, 0))
                 {
-                    WarnSink($"Cluster Kubernetes '{conn.ApiServerUrl}' sin CA anclada: se acepta el certificado TLS del API server (postura de laboratorio, AR-2). Configurá 'caCertPem' para anclarlo.");
+                    WarnSink($"Cluster Kubernetes '{conn.ApiServerUrl}' sin CA anclada: el certificado TLS del API server se valida contra las raíces del sistema (AR-2). Configurá 'caCertPem' para anclarlo.");
                 }
 
-                return true;
+                return errors == SslPolicyErrors.None;
             };
         }
 
         var ca = X509Certificate2.CreateFromPem(conn.CaCertPem);
-        return (_, serverCert, _, _) =>
+        return (_, serverCert, _, errors) =>
         {
-            if (serverCert is null)
+            // La CA propia sólo reemplaza a las raíces del sistema: el nombre del host se sigue exigiendo.
+            if (serverCert is null || (errors & ~SslPolicyErrors.RemoteCertificateChainErrors) != SslPolicyErrors.None)
             {
                 return false;
             }
@@ -126,7 +127,7 @@ public sealed class KubernetesClient : IKubernetesClient
         return DecodeData(await GetSecretNodeAsync(http, conn, ct), "tls.crt");
     }
 
-    /// <summary>Crea el Secret vía POST; lo reemplaza vía PUT con el resourceVersion actual (R3).</summary>
+    /// <summary>Crea el Secret vía POST; si existe, le cambia tls.crt y tls.key vía PUT con el resourceVersion actual (R3).</summary>
     public async Task UpsertTlsSecretAsync(KubernetesConnection conn, string certChainPem, string privateKeyPem, CancellationToken ct)
     {
         using var http = CreateHttpClient(conn);
@@ -138,8 +139,16 @@ public sealed class KubernetesClient : IKubernetesClient
             return;
         }
 
-        var resourceVersion = existing["metadata"]?["resourceVersion"]?.GetValue<string>();
-        using var put = new StringContent(BuildSecretJson(conn, certChainPem, privateKeyPem, resourceVersion), Encoding.UTF8, "application/json");
+        // Se reemplazan sólo tls.crt y tls.key sobre el objeto leído: labels, annotations y otras claves de data se
+        // conservan, y su resourceVersion da el 409 ante cualquier escritor concurrente (R3).
+        if (existing["data"] is not JsonObject data)
+        {
+            existing["data"] = data = new JsonObject();
+        }
+
+        data["tls.crt"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(certChainPem));
+        data["tls.key"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(privateKeyPem));
+        using var put = new StringContent(existing.ToJsonString(), Encoding.UTF8, "application/json");
         (await http.PutAsync(ItemUrl(conn), put, ct)).EnsureSuccessStatusCode();
     }
 

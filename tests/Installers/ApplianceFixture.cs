@@ -1,3 +1,6 @@
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using Agent.Tests;
 using Appliances.StandIn;
 using ControlPlane.Core.Contracts;
@@ -27,6 +30,9 @@ public sealed class ApplianceFixture : IAsyncLifetime
     /// <summary>SHA-256 of the management certificate, for ManagementCertThumbprint.</summary>
     public string Pin { get; private set; } = "";
 
+    /// <summary>The management certificate as PEM, the CA a Kubernetes connection trusts.</summary>
+    public string CaPem { get; private set; } = "";
+
     public async Task InitializeAsync()
     {
         app = ApplianceStandIn.Create([
@@ -38,6 +44,10 @@ public sealed class ApplianceFixture : IAsyncLifetime
         Host = new Uri(app.Urls.First(u => u.StartsWith("https:"))).Authority;
         HttpUrl = app.Urls.First(u => u.StartsWith("http:"));
         Pin = (await ServedAsync(new Uri("https://" + Host).Port))!;
+        using var tcp = new TcpClient("127.0.0.1", new Uri("https://" + Host).Port);
+        await using var tls = new SslStream(tcp.GetStream(), false, (_, _, _, _) => true);
+        await tls.AuthenticateAsClientAsync("localhost");
+        CaPem = ((X509Certificate2)tls.RemoteCertificate!).ExportCertificatePem();
     }
 
     public async Task DisposeAsync()
