@@ -13,10 +13,15 @@ public sealed class GenericScriptOps : IGenericScriptOps
         if (restrictPermissions && !OperatingSystem.IsWindows())
         {
 #pragma warning disable CA1416 // El guard de runtime excluye Windows.
-            using var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
-            // The mode is narrowed to owner read/write before any content is written. The key is
-            // never on disk under the default mode.
-            File.SetUnixFileMode(path, UnixFileMode.UserWrite | UnixFileMode.UserRead);
+            // The file is created with owner read/write only, so no other process can open it
+            // before the key is written. The key is never on disk under the default mode.
+            using var stream = new FileStream(path, new FileStreamOptions
+            {
+                Mode = FileMode.CreateNew,
+                Access = FileAccess.Write,
+                Share = FileShare.None,
+                UnixCreateMode = UnixFileMode.UserWrite | UnixFileMode.UserRead,
+            });
             using var writer = new StreamWriter(stream);
             writer.Write(content);
 #pragma warning restore CA1416
@@ -51,6 +56,8 @@ public sealed class GenericScriptOps : IGenericScriptOps
         if (!string.IsNullOrEmpty(workingDirectory)) startInfo.WorkingDirectory = workingDirectory;
 
         using Process p = Process.Start(startInfo) ?? throw new InvalidOperationException("no se pudo iniciar: " + command);
+        // A cancelled operation ends the script too, before its input files are deleted.
+        using var kill = ct.Register(() => { try { p.Kill(entireProcessTree: true); } catch (InvalidOperationException) { } });
         // Stderr is drained before waiting for exit, so a child that fills the pipe cannot stall.
         // Stdout is not redirected.
         string stderr = await p.StandardError.ReadToEndAsync(ct);

@@ -227,8 +227,14 @@ public sealed class KubernetesClient : IKubernetesClient
         Directory.CreateDirectory(_backupDir);
         if (!OperatingSystem.IsWindows())
         {
-            // Permisos restrictivos: solo el dueño. File.SetUnixFileMode no aplica en Windows.
-            using var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
+            // Permisos restrictivos: solo el dueño, desde la creación del archivo. File.SetUnixFileMode no aplica en Windows.
+            using var stream = new FileStream(path, new FileStreamOptions
+            {
+                Mode = FileMode.Create,
+                Access = FileAccess.Write,
+                Share = FileShare.None,
+                UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite,
+            });
             File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
             using var writer = new StreamWriter(stream);
             writer.Write(content);

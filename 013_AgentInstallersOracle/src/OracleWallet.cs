@@ -139,9 +139,15 @@ public sealed class OracleWalletOps : IOracleWalletOps
     {
         if (!OperatingSystem.IsWindows())
         {
-            // The file is created empty and narrowed to owner read/write before any key bytes are
-            // written.
-            using var fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
+            // A new file is created owner read/write only, and an existing one is narrowed to that
+            // before any key bytes are written.
+            using var fs = new FileStream(path, new FileStreamOptions
+            {
+                Mode = FileMode.Create,
+                Access = FileAccess.Write,
+                Share = FileShare.None,
+                UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite,
+            });
             File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
             fs.Write(content);
         }

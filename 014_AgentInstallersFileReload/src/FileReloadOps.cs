@@ -60,9 +60,15 @@ public sealed class FileReloadOps : IFileReloadOps
             return Task.CompletedTask;
         }
 
-        // The file is opened before its mode is set, so restricted permissions apply before any
+        // A new file is created owner read/write only and an existing one is narrowed before any
         // content is written; FileMode.Create truncates an existing file.
-        using var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
+        using var stream = new FileStream(path, new FileStreamOptions
+        {
+            Mode = FileMode.Create,
+            Access = FileAccess.Write,
+            Share = FileShare.None,
+            UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite,
+        });
         File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
         using var writer = new StreamWriter(stream);
         writer.Write(content);

@@ -19,9 +19,15 @@ public sealed class TomcatKeystoreOps : ITomcatKeystoreOps
     {
         if (restrictPermissions && !OperatingSystem.IsWindows())
         {
-            // FileMode.Create truncates an existing keystore. The mode is narrowed to owner
-            // read/write before any bytes are written.
-            using var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
+            // FileMode.Create truncates an existing keystore. A new one is created owner read/write
+            // only, and an existing one is narrowed to that before any bytes are written.
+            using var stream = new FileStream(path, new FileStreamOptions
+            {
+                Mode = FileMode.Create,
+                Access = FileAccess.Write,
+                Share = FileShare.None,
+                UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite,
+            });
             File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
             stream.Write(content);
         }
