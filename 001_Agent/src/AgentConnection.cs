@@ -447,10 +447,12 @@ public sealed class AgentConnection : IAsyncDisposable
             {
                 await RegisterAsync(ct);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 // Un fallo de red transitorio no debería matar el loop: el próximo ciclo
-                // lo reintenta. Loguear en Debug para no inundar en operación normal.
+                // lo reintenta, también la invocación que SignalR cancela al caerse la
+                // conexión. Sólo el token propio termina el loop. Loguear en Debug para
+                // no inundar en operación normal.
                 logger?.LogDebug(ex, "Reintento de registro del Satellite falló; se reintenta en el próximo ciclo.");
             }
         }

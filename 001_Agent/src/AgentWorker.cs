@@ -183,13 +183,17 @@ public sealed class AgentWorker(
         ArgumentNullException.ThrowIfNull(episodeEnd);
 
         // Task.Delay with an infinite timeout completes only when the host token is cancelled,
-        // turning shutdown into one more racing task.
-        return Task.WhenAny(
-            Task.Delay(Timeout.Infinite, hostLifetime),
+        // turning shutdown into one more racing task. Its token is released when the episode
+        // ends, so no delay or host-token registration outlives the episode.
+        var episodeOver = CancellationTokenSource.CreateLinkedTokenSource(hostLifetime);
+        var ended = Task.WhenAny(
+            Task.Delay(Timeout.Infinite, episodeOver.Token),
             transport.Completion,
             agent.Completion,
             agent.TunnelClosed,
             agent.HubSessionLost,
             episodeEnd);
+        _ = ended.ContinueWith(_ => { episodeOver.Cancel(); episodeOver.Dispose(); }, TaskScheduler.Default);
+        return ended;
     }
 }

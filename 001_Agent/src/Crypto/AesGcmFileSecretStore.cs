@@ -258,7 +258,7 @@ public sealed class AesGcmFileSecretStore : ISecretStore
 
     private string SafePath(string fileName)
     {
-        var root = Path.GetFullPath(vaultDirectory);
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(vaultDirectory));
         var path = Path.GetFullPath(Path.Combine(root, fileName));
         // The check uses a trailing separator so a sibling such as "vault-other" does not count as
         // inside "vault". For example, with root /data/vault, "../x" resolves to /data/x and is

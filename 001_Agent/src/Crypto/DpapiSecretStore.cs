@@ -79,9 +79,10 @@ public sealed class DpapiSecretStore:ISecretStore
     }
     /// <summary>
     /// Rejects any name that resolves outside the vault root, for example one containing "..". The
-    /// separator check stops a sibling directory such as "vault2" from passing as "vault".
+    /// separator check stops a sibling directory such as "vault2" from passing as "vault"; a root
+    /// configured with a trailing separator is the same root.
     /// </summary>
-    private string SafePath(string fileName){var root=Path.GetFullPath(dir);var full=Path.GetFullPath(Path.Combine(root,fileName));if(full!=root&&!full.StartsWith(root+Path.DirectorySeparatorChar,StringComparison.Ordinal))throw new UnauthorizedAccessException("Secret reference escapes the vault directory.");return full;}
+    private string SafePath(string fileName){var root=Path.TrimEndingDirectorySeparator(Path.GetFullPath(dir));var full=Path.GetFullPath(Path.Combine(root,fileName));if(full!=root&&!full.StartsWith(root+Path.DirectorySeparatorChar,StringComparison.Ordinal))throw new UnauthorizedAccessException("Secret reference escapes the vault directory.");return full;}
 }
 
 public sealed class FileMasterKeyProtector : IMasterKeyProtector

@@ -421,7 +421,7 @@ public sealed class OrbitVault : IAttributedSecretStore
 
     private string SafePath(string fileName)
     {
-        var root = Path.GetFullPath(directory);
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(directory));
         var path = Path.GetFullPath(Path.Combine(root, fileName));
         if (path != root && !path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal))
         {

@@ -209,10 +209,11 @@ public sealed class DeployCertificateHandler
                         // certificate, so the deployed one was added rather than
                         // replacing anything. Rolling back such a target means the
                         // certificate is no longer the one served, and that is a sound
-                        // outcome when the endpoint verifies cleanly. Everywhere else
-                        // the served certificate is the decisive criterion.
+                        // outcome when the endpoint still serves one: an endpoint that
+                        // serves nothing is not restored. Everywhere else the served
+                        // certificate is the decisive criterion.
                         var endpointRestored = backup.PreviousThumbprint is null
-                            ? !string.Equals(restored.ServedThumbprint,
+                            ? restored.ServedThumbprint is not null && !string.Equals(restored.ServedThumbprint,
                                 cmd.Expected.Sha256Thumbprint, StringComparison.OrdinalIgnoreCase)
                             : restored.Success;
                         bool restoredStateProven;
@@ -323,9 +324,8 @@ public sealed class DeployCertificateHandler
             {
                 var served = await installer.VerifyAsync(cmd.Binding,
                     new ExpectedCertificate(string.Empty, backup.PreviousThumbprint ?? string.Empty), ct);
-                // Same rule as the rollback check: with no previous thumbprint the checkpoint
-                // matches when the new certificate is not yet served, so a target already serving
-                // it fails here before any install.
+                // With no previous thumbprint the checkpoint matches when the new certificate is
+                // not yet served, so a target already serving it fails here before any install.
                 var matches = backup.PreviousThumbprint is null
                     ? !string.Equals(served.ServedThumbprint, cmd.Expected.Sha256Thumbprint, StringComparison.OrdinalIgnoreCase)
                     : served.Success;

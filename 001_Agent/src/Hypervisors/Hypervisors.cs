@@ -118,7 +118,7 @@ public sealed class CitrixXenClient : IHypervisorClient
 
             return (ip, os);
         }
-        catch
+        catch when (!ct.IsCancellationRequested)
         {
             return (null, null);
         }
@@ -202,12 +202,17 @@ public sealed class HyperVClient : IHypervisorClient
 
         using var proc = System.Diagnostics.Process.Start(psi)
             ?? throw new InvalidOperationException("No se pudo iniciar powershell.exe.");
+        // A cancelled enumeration ends the child too, with the credentials in its environment; one
+        // that already exited has nothing to end.
+        using var kill = ct.Register(() => { try { proc.Kill(entireProcessTree: true); } catch (InvalidOperationException) { } });
         // Closing stdin marks the end of the script; PowerShell does not start executing until it
         // sees it.
         await proc.StandardInput.WriteAsync(Script);
         proc.StandardInput.Close();
+        // Both streams are drained together, so a full stderr pipe cannot block the child.
+        var stderrRead = proc.StandardError.ReadToEndAsync(ct);
         var stdout = await proc.StandardOutput.ReadToEndAsync(ct);
-        var stderr = await proc.StandardError.ReadToEndAsync(ct);
+        var stderr = await stderrRead;
         await proc.WaitForExitAsync(ct);
         if (proc.ExitCode != 0)
         {

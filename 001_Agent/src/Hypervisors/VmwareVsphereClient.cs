@@ -89,12 +89,12 @@ public sealed class VmwareVsphereClient : IHypervisorClient
 
     /// <summary>
     /// Best-effort guest-IP + guest-OS lookup via <c>GET /api/vcenter/vm/{vm}/guest/identity</c>.
-    /// Returns (null, null) on any failure so a missing/stopped VMware Tools daemon doesn't fail the discovery.
+    /// Returns (null, null) on any failure but cancellation, so a missing/stopped VMware Tools daemon doesn't fail the discovery.
     /// </summary>
     private static async Task<(string? ip, string? osName)> TryGetGuestIdentityAsync(HttpClient http, string sessionId, string vmId, CancellationToken ct)
     {
         // Any failure here, including a parse error, yields (null, null) so one VM cannot abort
-        // the whole listing. Cancellation is swallowed too.
+        // the whole listing. The caller's cancellation still propagates.
         try
         {
             // The VM id is escaped so it stays a single path segment.
@@ -115,7 +115,7 @@ public sealed class VmwareVsphereClient : IHypervisorClient
                 os = n.GetString();
             return (ip, os);
         }
-        catch
+        catch when (!ct.IsCancellationRequested)
         {
             return (null, null);
         }

@@ -199,12 +199,26 @@ public sealed class AgentOfflineQueueStore
     }
 
     public async Task<AgentQueuedCommandLease?> GetNextInboxAsync(
+        DateTimeOffset now,
         CancellationToken ct)
     {
         await gate.WaitAsync(ct);
         try
         {
             var state = await LoadAsync(ct);
+            // A lease past its queue expiry leaves the inbox without running, with its own event code.
+            var expired = state.Inbox
+                .Where(i => i.Lease.QueueExpiresAtUnixSeconds <= now.ToUnixTimeSeconds())
+                .ToList();
+            foreach (var stale in expired)
+            {
+                state.Inbox.Remove(stale);
+                AddEvent(state, now, stale.Lease.Command.MessageId, "LEASE_EXPIRED");
+            }
+            if (expired.Count > 0)
+            {
+                await SaveAsync(state, ct);
+            }
             // Lowest Sequence comes first, and equal values keep insertion order because OrderBy
             // is stable. The item is not removed here.
             var item = state.Inbox
@@ -519,7 +533,7 @@ public sealed class AgentOfflineQueueSynchronizer
         // Commands run from the local inbox whether or not the hub is connected. A clock rollback
         // stops execution, yet stored results below are still submitted.
         while (clockSafe &&
-               await store.GetNextInboxAsync(ct) is { } lease)
+               await store.GetNextInboxAsync(DateTimeOffset.UtcNow, ct) is { } lease)
         {
             // The lease stays in the inbox until MoveToOutboxAsync saves, so a failure between
             // these two calls runs the same command again on the next pass.

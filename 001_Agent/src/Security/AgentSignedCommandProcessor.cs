@@ -95,8 +95,10 @@ public sealed class AgentSignedCommandProcessor
                 // 5000, every sequence up to 3976 is refused.
                 var lowWaterMark = Math.Max(0, ledger.HighestSequence - 1024);
                 if (envelope.Sequence <= lowWaterMark) return SignFixedFailure(envelope, identity, "COMMAND_SEQUENCE_TOO_OLD");
-                // Catches a sequence number reused under a different idempotency key.
+                // Catches a sequence number or a message id reused under a different idempotency key; the ledger
+                // holds each only once.
                 if (ledger.Entries.Any(e => e.Sequence == envelope.Sequence)) return SignFixedFailure(envelope, identity, "COMMAND_SEQUENCE_REPLAYED");
+                if (ledger.Entries.Any(e => e.MessageId == envelope.MessageId)) return SignFixedFailure(envelope, identity, "COMMAND_MESSAGE_REPLAYED");
 
                 var entry = new AgentCommandLedgerEntry
                 {

@@ -3,6 +3,7 @@ using Agent.Crypto;
 using Agent.Security;
 using ControlPlane.Core.Commands;
 using ControlPlane.Core.Security;
+using Microsoft.AspNetCore.SignalR.Client;
 
 namespace Agent.Tests;
 
@@ -56,6 +57,37 @@ public sealed class SignedCommandProcessorTests : IDisposable, IAgentCommandHand
         Assert.Equal("COMMAND_SEQUENCE_REPLAYED", replayed.Error);
     }
 
+    /// <summary>A message id already in the ledger is refused, so the ledger keeps each once and the next command runs.</summary>
+    [Fact]
+    public async Task MessageIdReplayedUnderAnotherSequenceIsRefused()
+    {
+        var first = Sign(1);
+        await RunAsync(first);
+        var replayed = await RunAsync(Sign(2, first.MessageId));
+        var next = await RunAsync(Sign(3));
+
+        Assert.Equal("COMMAND_MESSAGE_REPLAYED", replayed.Error);
+        Assert.True(next.Success, next.Error);
+        Assert.Equal(2, runs);
+    }
+
+    /// <summary>The synchronizer runs a queued command only while its lease is within its queue expiry.</summary>
+    [Fact]
+    public async Task AQueuedCommandPastItsQueueExpiryDoesNotRun()
+    {
+        var store = new AgentOfflineQueueStore(new AesGcmFileSecretStore(dir), new());
+        var now = DateTimeOffset.UtcNow;
+        await store.AddInboxAsync(new(AgentOfflineQueueProtocol.Version, [
+            new(Guid.NewGuid(), Sign(1), now.AddMinutes(-1).ToUnixTimeSeconds()),
+            new(Guid.NewGuid(), Sign(2), now.AddMinutes(10).ToUnixTimeSeconds())]), now, default);
+        await using var hub = new HubConnectionBuilder().WithUrl("http://127.0.0.1:9/agents").Build();
+
+        await new AgentOfflineQueueSynchronizer(processor, store, new()).SynchronizeOnceAsync(hub, default);
+
+        Assert.Equal(1, runs);
+        Assert.Null(await store.GetNextInboxAsync(now, default));
+    }
+
     [Fact]
     public async Task TamperedSignatureIsRefused()
     {
@@ -69,12 +101,12 @@ public sealed class SignedCommandProcessorTests : IDisposable, IAgentCommandHand
     }
 
     /// <summary>Signs a fresh generateCsr command as the control plane does: new message id, nonce and idempotency key.</summary>
-    private SignedAgentCommandEnvelope Sign(long sequence)
+    private SignedAgentCommandEnvelope Sign(long sequence, Guid? messageId = null)
     {
         var command = new GenerateCsrCommand(["shop.example"], "ECDSA-P256");
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         return commandKey.SignCommand(new(AgentMessageProtocol.Version, AgentMessageProtocol.Algorithm, commandKey.Descriptor.KeyId,
-            receipt.TenantPublicId, receipt.AgentPublicId, Guid.NewGuid(), sequence, now, now + 600,
+            receipt.TenantPublicId, receipt.AgentPublicId, messageId ?? Guid.NewGuid(), sequence, now, now + 600,
             Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)), command.IdempotencyKey,
             AgentMessageProtocol.CommandType(command), Convert.ToBase64String(AgentMessageProtocol.SerializeCommand(command)), ""));
     }

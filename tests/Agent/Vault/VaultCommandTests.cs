@@ -49,6 +49,18 @@ public sealed class VaultCommandTests : IDisposable
         Assert.Equal(anchor, AgentHostProfilePolicy.Normalise(new("linux", "File", anchor)).VaultAnchor);
     }
 
+    /// <summary>A vault folder configured with a trailing separator is the same folder.</summary>
+    [Fact]
+    public async Task AVaultFolderWithATrailingSeparatorOpensTheSameSecrets()
+    {
+        var stored = await SeedAsync();
+
+        var vault = AgentSecretStoreFactory.Create(VaultDir + Path.DirectorySeparatorChar);
+
+        Assert.Equal("conn-secret", await vault.ResolveAsync(stored, default));
+        Assert.Equal("id-secret", await vault.ResolveAsync("identity", default));
+    }
+
     [Fact]
     public async Task EraseLeavesEntriesNoKeyOpensAndALaterRotateStillRuns()
     {
