@@ -1,3 +1,4 @@
+using System.Text;
 using Renci.SshNet;
 using ControlPlane.Core.Security;
 
@@ -45,7 +46,14 @@ public sealed class CiscoSshClient : ICiscoSshClient
             // The device logs out on "exit" only after running every line above; the read ends when it
             // closes the session. A cancellation during this wait throws, and the session is still disconnected.
             SendLine("exit");
-            await shell.CopyToAsync(Stream.Null, ct).WaitAsync(ct);
+            using var transcript = new MemoryStream();
+            await shell.CopyToAsync(transcript, ct).WaitAsync(ct);
+            // The device answers a line it refuses with "ERROR: …" or "% …" (after its prompt); any such
+            // line fails the import.
+            var refused = Encoding.UTF8.GetString(transcript.ToArray()).Split('\n').Select(l => l.Trim())
+                .Where(l => l.Contains("ERROR:", StringComparison.Ordinal) || l.Contains("% ", StringComparison.Ordinal)).ToList();
+            if (refused.Count > 0)
+                throw new InvalidOperationException("El ASA rechazó la importación: " + string.Join(" | ", refused));
         }
         finally { client.Disconnect(); }
     }

@@ -30,8 +30,8 @@ public sealed class CiscoInstallerTests
     /// <summary>A well-formed pin that is not the stand-in's.</summary>
     private static string WrongPin() => "SHA256:" + Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(Pin()))).TrimEnd('=');
 
-    private static FakeVault Asa(string pin) => new FakeVault().With("cisco-conn:asa1",
-        $$"""{"host":"127.0.0.1","username":"clmasa","password":"asa-login","enablePassword":"asa-enable","hostKeyFingerprint":"{{pin}}"}""");
+    private static FakeVault Asa(string pin, string enable = "asa-enable") => new FakeVault().With("cisco-conn:asa1",
+        $$"""{"host":"127.0.0.1","username":"clmasa","password":"asa-login","enablePassword":"{{enable}}","hostKeyFingerprint":"{{pin}}"}""");
 
     private static FakeVault Ios(string pin) => new FakeVault().With("cisco-ios-conn:ios1",
         $$"""{"host":"127.0.0.1","username":"clmios","password":"ios-login","hostKeyFingerprint":"{{pin}}"}""");
@@ -74,6 +74,19 @@ public sealed class CiscoInstallerTests
     {
         var vault = Asa(Pin());
         await Deploy(new CiscoAsaTargetInstaller(new CiscoSshClient(), vault), vault, new("agent", "Cisco-ASA", "asa1", "127.0.0.1", 7443));
+    }
+
+    /// <summary>A line the device refuses (here, after a wrong enable password, every configuration line) fails the install.</summary>
+    [Fact]
+    public async Task AsaInstallThatTheDeviceRefusesFails()
+    {
+        var vault = Asa(Pin(), enable: "wrong");
+        var cert = TestCertificate.Create(vault);
+        var installer = new CiscoAsaTargetInstaller(new CiscoSshClient(), vault);
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            installer.InstallAsync(new("agent", "Cisco-ASA", "asa1", "127.0.0.1", 7443), cert.Material, default));
+        Assert.Contains("Invalid input", refused.Message);
     }
 
     [Fact]
