@@ -109,7 +109,7 @@ public sealed class NetScalerNitroClient : INetScalerNitroClient
         var keyFile = name + ".key";
 
         // The cert is uploaded before the key. If the key upload fails, the cert file is left
-        // uploaded and no bound file is changed.
+        // uploaded and no bound file is changed; a retry finds it there.
         await UploadFileAsync(http, sid, certFile, certPem, ct);
         await UploadFileAsync(http, sid, keyFile, keyPem, ct);
 
@@ -142,6 +142,10 @@ public sealed class NetScalerNitroClient : INetScalerNitroClient
             });
 
         var resp = await http.SendAsync(req, ct);
+        // The device refuses to create a file that exists. The names come from the certificate, so
+        // a file already there (a retried or repeated install) holds this same material.
+        if (resp.StatusCode == HttpStatusCode.Conflict)
+            return;
         resp.EnsureSuccessStatusCode();
     }
 

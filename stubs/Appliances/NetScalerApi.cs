@@ -55,13 +55,15 @@ public static class NetScalerApi
             var (name, folder, content) = ((string?)file?["filename"], (string?)file?["filelocation"], (string?)file?["filecontent"]);
             if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(folder) || content is null || name.Contains('/'))
                 return Answer(400, "filename, filelocation and filecontent are required");
+            string text;
             try
             {
-                files[folder.TrimEnd('/') + "/" + name] = (string?)file?["fileencoding"] == "BASE64"
+                text = (string?)file?["fileencoding"] == "BASE64"
                     ? System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(content)) : content;
             }
             catch (FormatException) { return Answer(400, "filecontent is not BASE64"); }
-            return Answer(201);
+            // Like the device, an existing file is not replaced.
+            return files.TryAdd(folder.TrimEnd('/') + "/" + name, text) ? Answer(201) : Answer(409, "File already exists");
         });
 
         app.MapGet("/nitro/v1/config/sslcertkey/{name}", (string name, HttpRequest r) =>

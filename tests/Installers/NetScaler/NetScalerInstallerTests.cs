@@ -22,4 +22,20 @@ public sealed class NetScalerInstallerTests(ApplianceFixture appliance)
     [Fact]
     public Task DeployedCertificateIsServedAndRollbackRelinksTheFormerOne() =>
         ApplianceFixture.DeployThenRollBackAsync(Sut(), appliance.Site("NetScaler", "NetScaler"), vault);
+
+    /// <summary>The same certificate installed again after its rollback finds its files already on the device.</summary>
+    [Fact]
+    public async Task TheSameCertificateInstallsAgainAfterItsRollback()
+    {
+        var (sut, site) = (Sut(), appliance.Site("NetScaler", "NetScaler"));
+        var cert = TestCertificate.Create(vault);
+        var backup = await sut.BackupAsync(site, default);
+        await sut.InstallAsync(site, cert.Material, default);
+        await sut.RollbackAsync(site, backup, default);
+
+        await sut.InstallAsync(site, cert.Material, default);
+
+        Assert.True((await sut.VerifyAsync(site, new("", cert.Sha256), default)).Success);
+        await sut.RollbackAsync(site, backup, default);
+    }
 }
