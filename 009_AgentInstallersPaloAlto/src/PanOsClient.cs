@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml.Linq;
 using ControlPlane.Core.Security;
@@ -63,8 +64,14 @@ public sealed class PanOsClient : IPanOsClient
         await ImportOneAsync(http, conn, "certificate", certName, certPem, null, ct);
         // Passphrase aleatoria para importar la clave privada; nunca se persiste.
         var keyPassphrase = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+        // The key travels encrypted under that passphrase (encrypted PKCS#8), which the firewall
+        // uses to decrypt it.
+        using var pair = X509Certificate2.CreateFromPem(certPem, privateKeyPem);
+        using AsymmetricAlgorithm key = (AsymmetricAlgorithm?)pair.GetRSAPrivateKey() ?? pair.GetECDsaPrivateKey()!;
+        var encryptedKeyPem = key.ExportEncryptedPkcs8PrivateKeyPem(keyPassphrase,
+            new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 100_000));
         // Sent as a query parameter on every call, but never returned or stored.
-        await ImportOneAsync(http, conn, "private-key", certName, privateKeyPem, keyPassphrase, ct);
+        await ImportOneAsync(http, conn, "private-key", certName, encryptedKeyPem, keyPassphrase, ct);
     }
 
     private static async Task ImportOneAsync(HttpClient http, PaloAltoConnection conn, string category, string certName, string pem, string? passphrase, CancellationToken ct)
@@ -106,7 +113,25 @@ public sealed class PanOsClient : IPanOsClient
                   + "&key=" + Uri.EscapeDataString(conn.ApiKey);
         var resp = await http.GetAsync(url, ct);
         resp.EnsureSuccessStatusCode();
-        EnsureSuccess(await resp.Content.ReadAsStringAsync(ct));
+        var root = EnsureSuccess(await resp.Content.ReadAsStringAsync(ct));
+        // The commit only enqueues a job: the new configuration is active once the job finishes
+        // (status FIN), and only a result of OK commits it. No job means nothing to commit.
+        if (root.Descendants("job").FirstOrDefault()?.Value is not { Length: > 0 } jobId)
+            return;
+        var jobUrl = "/api/?type=op&cmd=" + Uri.EscapeDataString($"<show><jobs><id>{jobId}</id></jobs></show>")
+                     + "&key=" + Uri.EscapeDataString(conn.ApiKey);
+        while (true)
+        {
+            await Task.Delay(TimeSpan.FromSeconds(1), ct);
+            var jobResp = await http.GetAsync(jobUrl, ct);
+            jobResp.EnsureSuccessStatusCode();
+            var job = EnsureSuccess(await jobResp.Content.ReadAsStringAsync(ct)).Descendants("job").First();
+            if (job.Element("status")?.Value != "FIN")
+                continue;
+            if (job.Element("result")?.Value != "OK")
+                throw new InvalidOperationException($"PAN-OS: el commit (job {jobId}) terminó con result='{job.Element("result")?.Value}'.");
+            return;
+        }
     }
 
     public async Task TestConnectionAsync(PaloAltoConnection conn, CancellationToken ct)

@@ -1,7 +1,10 @@
 // Stands in for the XML API (/api/) of a PAN-OS firewall (not to be had here): API-key check, certificate and
-// private-key import, get/set of an ssl-tls-service-profile's certificate in the candidate configuration,
-// commit to the running one, and the system-info operational command; each profile's running certificate is
+// private-key import (the key decrypted with its passphrase), get/set of an ssl-tls-service-profile's
+// certificate in the candidate configuration, commit to the running one as a job that finishes after 2 s, and
+// the system-info and show-jobs operational commands; each profile's running certificate is
 // served on the loopback TLS port it was configured with.
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
@@ -15,6 +18,9 @@ public static partial class PanOsApi
         public Configuration Copy() => new(new(Certificates), new(Profiles));
     }
 
+    [GeneratedRegex(@"^<show><jobs><id>(\d+)</id></jobs></show>$")]
+    private static partial Regex JobQuery();
+
     [GeneratedRegex(@"^/config/devices/entry\[@name='localhost\.localdomain'\]/vsys/entry\[@name='([^']+)'\]/ssl-tls-service-profile/entry\[@name='([^']+)'\]$")]
     private static partial Regex ProfileXpath();
 
@@ -22,6 +28,8 @@ public static partial class PanOsApi
     {
         var gate = new object();
         var candidate = new Configuration(new(), new());
+        // Commit jobs by id, and whether each has finished.
+        var jobs = new Dictionary<int, bool>();
         foreach (var site in sites.GetChildren())
         {
             var (cert, key) = Pem.SelfSigned(site.Key);
@@ -53,6 +61,11 @@ public static partial class PanOsApi
                     case "op" when q["cmd"] == "<show><system><info></info></system></show>":
                         return Xml("success", new XElement("result", new XElement("system",
                             new XElement("hostname", Environment.MachineName))));
+                    case "op" when JobQuery().Match(q["cmd"].ToString()) is { Success: true } j:
+                        if (!jobs.TryGetValue(int.Parse(j.Groups[1].Value), out var done)) return Error("Job not found");
+                        return Xml("success", new XElement("result", new XElement("job", new XElement("id", j.Groups[1].Value),
+                            new XElement("type", "Commit"), new XElement("status", done ? "FIN" : "ACT"),
+                            new XElement("result", done ? "OK" : "PEND"), new XElement("progress", done ? 100 : 50))));
                     case "op":
                         return Error("Invalid command");
                     case "config" when ProfileXpath().Match(q["xpath"].ToString()) is { Success: true } m:
@@ -76,8 +89,14 @@ public static partial class PanOsApi
                         foreach (var (profileName, cert) in candidate.Profiles)
                             if (cert is not null && candidate.Certificates.GetValueOrDefault(cert).Key is null)
                                 return Error($"Validation error: ssl-tls-service-profile {profileName} -> certificate '{cert}' has no private key or does not exist");
-                        running = candidate.Copy();
-                        return Xml("success", new XElement("result", new XElement("msg", new XElement("line", "Configuration committed successfully"))));
+                        // As on the firewall, the commit is a job that takes a while: the candidate becomes running
+                        // when the job finishes.
+                        var (id, committed) = (jobs.Count + 1, candidate.Copy());
+                        jobs[id] = false;
+                        _ = Task.Delay(TimeSpan.FromSeconds(2), stopping).ContinueWith(_ => { lock (gate) (running, jobs[id]) = (committed, true); },
+                            TaskScheduler.Default);
+                        return Xml("success", new XElement("result",
+                            new XElement("msg", new XElement("line", $"Commit job enqueued with jobid {id}")), new XElement("job", id)));
                 }
             }
             if (q["type"] != "import" || !r.HasFormContentType) return Error("Unsupported request type");
@@ -95,9 +114,20 @@ public static partial class PanOsApi
                 else if (q["category"] == "private-key")
                 {
                     if (!candidate.Certificates.TryGetValue(name, out var c)) return Error($"Certificate {name} does not exist");
-                    // The key arrives as plain PEM, so the passphrase sent with it is not needed to read it.
-                    if (!Pem.Pairs(c.Cert, pem)) return Error($"The private key does not match certificate {name}");
-                    candidate.Certificates[name] = (c.Cert, pem);
+                    // As the firewall does, the passphrase decrypts the key; without one the key must be plain.
+                    string? key = pem;
+                    if (q["passphrase"].ToString() is { Length: > 0 } passphrase)
+                    {
+                        try
+                        {
+                            using var paired = X509Certificate2.CreateFromEncryptedPem(c.Cert, pem, passphrase);
+                            key = ((AsymmetricAlgorithm?)paired.GetECDsaPrivateKey() ?? paired.GetRSAPrivateKey())?.ExportPkcs8PrivateKeyPem();
+                        }
+                        catch (Exception ex) when (ex is CryptographicException or ArgumentException) { key = null; }
+                        if (key is null) return Error($"Failed to decrypt the private key of {name} with the given passphrase");
+                    }
+                    if (!Pem.Pairs(c.Cert, key)) return Error($"The private key does not match certificate {name}");
+                    candidate.Certificates[name] = (c.Cert, key);
                 }
                 else return Error("Unsupported import category");
             }
