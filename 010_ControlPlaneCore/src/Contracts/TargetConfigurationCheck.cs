@@ -12,7 +12,7 @@ public sealed record TargetConfigurationCheck(bool Ran, bool Ok, string? Detail)
     /// (fail-closed, el comportamiento de todo destino existente). Activarla
     /// es un cambio consciente.
     /// </summary>
-    public static readonly TargetConfigurationCheck NotRun = new(false, true, Detail: null);
+    public static readonly TargetConfigurationCheck NotRun = new(false, false, Detail: null);
 
     /// <summary>
     /// El destino erguido pasó la comprobación escalar: el ÚNICO estado en el
