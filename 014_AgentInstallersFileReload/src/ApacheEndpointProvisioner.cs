@@ -168,7 +168,10 @@ public sealed class ApacheEndpointProvisioner(IFileReloadOps ops)
                 $"No se pudo borrar el vhost creado por el despliegue (rm devolvió {removed.ExitCode}).");
         }
 
-        if (facts.Contains(ModSslEnabledByUs))
+        // While another vhost this plugin created still has SSLEngine on, the module stays: the fact
+        // passes to that vhost's marker, so the last undo turns the module off.
+        if (facts.Contains(ModSslEnabledByUs)
+            && (await ops.RunProbeAsync(HandOverModSslCommand(markerPath), ct)).ExitCode != 0)
         {
             var off = await ops.RunProbeAsync("a2dismod ssl", ct);
 
@@ -250,6 +253,14 @@ public sealed class ApacheEndpointProvisioner(IFileReloadOps ops)
         builder.Append("</VirtualHost>\n");
         return builder.ToString();
     }
+
+    /// <summary>
+    /// Appends the mod_ssl fact to the first other marker in sites-available; exits non-zero when there
+    /// is none.
+    /// </summary>
+    private static string HandOverModSslCommand(string markerPath) =>
+        "for m in " + SitesAvailable + "/orbit-clm-*.clmprov; do [ -f \"$m\" ] && [ \"$m\" != " + Quote(markerPath)
+        + " ] && echo " + ModSslEnabledByUs + " >> \"$m\" && exit 0; done; exit 1";
 
     public static string MarkerPath(string hostname, int port) =>
         SitesAvailable + "/" + VhostName(hostname, port) + ".clmprov";

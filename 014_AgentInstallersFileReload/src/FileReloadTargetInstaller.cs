@@ -343,8 +343,9 @@ public sealed class FileReloadTargetInstaller : ITargetInstaller, IRollbackState
             var ok = thumbprint is not null && string.Equals(thumbprint, expected.Sha256Thumbprint, StringComparison.OrdinalIgnoreCase);
             return new VerifyResult(ok, thumbprint, ok ? null : "served certificate did not match expected thumbprint");
         }
-        // Un TLS caído cuenta como verificación fallida, no como excepción.
-        catch (Exception ex) when (ex is IOException or SocketException or AuthenticationException or TimeoutException or OperationCanceledException)
+        // Un TLS caído cuenta como verificación fallida, no como excepción; la cancelación del llamador sí se propaga.
+        catch (Exception ex) when (ex is IOException or SocketException or AuthenticationException or TimeoutException or OperationCanceledException
+                                   && !ct.IsCancellationRequested)
         {
             return new VerifyResult(false, null, $"TLS probe failed ({ex.GetType().Name})");
         }

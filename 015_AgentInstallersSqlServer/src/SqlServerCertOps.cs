@@ -82,10 +82,11 @@ public sealed class SqlServerCertOps : ISqlServerCertOps
         using var controller = new ServiceController(serviceName);
         var status = controller.Status;
         // Stop is skipped when the service is already stopped or stopping, since stopping a
-        // stopped service throws.
-        if (status != ServiceControllerStatus.Stopped && status != ServiceControllerStatus.StopPending)
+        // stopped service throws; a stopping service is still waited for before Start.
+        if (status != ServiceControllerStatus.Stopped)
         {
-            controller.Stop();
+            if (status != ServiceControllerStatus.StopPending)
+                controller.Stop();
             await WaitForStatusAsync(controller, ServiceControllerStatus.Stopped, ct);
         }
         controller.Start();
