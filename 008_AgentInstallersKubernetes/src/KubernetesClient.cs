@@ -99,14 +99,9 @@ public sealed class KubernetesClient : IKubernetesClient
         var encoded = secret?["data"]?[key]?.GetValue<string>();
         return string.IsNullOrEmpty(encoded) ? null : Encoding.UTF8.GetString(Convert.FromBase64String(encoded));
     }
-    private static string BuildSecretJson(KubernetesConnection conn, string certChainPem, string privateKeyPem, string? resourceVersion)
+    private static string BuildSecretJson(KubernetesConnection conn, string certChainPem, string privateKeyPem)
     {
         var metadata = new JsonObject { ["name"] = conn.SecretName, ["namespace"] = conn.Namespace };
-        if (resourceVersion is not null)
-        {
-            metadata["resourceVersion"] = resourceVersion; // 409 ante cualquier escritor concurrente (R3).
-        }
-
         var body = new JsonObject
         {
             ["apiVersion"] = "v1",
@@ -134,7 +129,7 @@ public sealed class KubernetesClient : IKubernetesClient
         var existing = await GetSecretNodeAsync(http, conn, ct);
         if (existing is null)
         {
-            using var content = new StringContent(BuildSecretJson(conn, certChainPem, privateKeyPem, null), Encoding.UTF8, "application/json");
+            using var content = new StringContent(BuildSecretJson(conn, certChainPem, privateKeyPem), Encoding.UTF8, "application/json");
             (await http.PostAsync(CollectionUrl(conn), content, ct)).EnsureSuccessStatusCode();
             return;
         }

@@ -43,11 +43,11 @@ public sealed class ApplianceFixture : IAsyncLifetime
         await app.StartAsync();
         Host = new Uri(app.Urls.First(u => u.StartsWith("https:"))).Authority;
         HttpUrl = app.Urls.First(u => u.StartsWith("http:"));
-        Pin = (await ServedAsync(new Uri("https://" + Host).Port))!;
         using var tcp = new TcpClient("127.0.0.1", new Uri("https://" + Host).Port);
         await using var tls = new SslStream(tcp.GetStream(), false, (_, _, _, _) => true);
         await tls.AuthenticateAsClientAsync("localhost");
-        CaPem = ((X509Certificate2)tls.RemoteCertificate!).ExportCertificatePem();
+        var management = (X509Certificate2)tls.RemoteCertificate!;
+        (Pin, CaPem) = (TestCertificate.Sha256Of(management), management.ExportCertificatePem());
     }
 
     public async Task DisposeAsync()
