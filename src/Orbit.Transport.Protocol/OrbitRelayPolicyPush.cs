@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 /// <summary>
 /// Relay to client delta carrying a per-recipient visible inventory change.
-/// KeyIds in AddKeyIds and RemoveKeyIds are already visibility-filtered for this peer (§8.3).
+/// KeyIds in AddKeyIds and RemoveKeyIds are already visibility-filtered for this peer.
 /// </summary>
 public sealed record OrbitRelayPolicyPush(
     [property: JsonPropertyName("g")] long Generation,

@@ -2,7 +2,7 @@ namespace Orbit.Transport.Protocol;
 
 using System.Text.Json.Serialization;
 
-/// <summary>Relay-issued permission to open one session with an authorized peer (§6.4).</summary>
+/// <summary>Relay-issued permission to open one session with an authorized peer.</summary>
 public sealed record OrbitRelaySessionTicket(
     [property: JsonPropertyName("t")] string Token)
 {
@@ -10,6 +10,6 @@ public sealed record OrbitRelaySessionTicket(
     public override string ToString() => "OrbitRelaySessionTicket { Token = *** }";
 }
 
-/// <summary>Sender to relay: open a session with the peer the ticket was granted for (§4.3).</summary>
+/// <summary>Sender to relay: open a session with the peer the ticket was granted for.</summary>
 public sealed record OrbitRelaySessionOpen(
     [property: JsonPropertyName("t")] OrbitRelaySessionTicket Ticket);

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 /// <summary>
 /// Relay to sender response to SessionOpen. Carries the SessionId and the
-/// key id of the peer the session was opened for (§4.3).
+/// key id of the peer the session was opened for.
 /// </summary>
 public sealed record OrbitRelaySessionOffer(
     [property: JsonPropertyName("i")] Guid SessionId,
@@ -12,7 +12,7 @@ public sealed record OrbitRelaySessionOffer(
 
 /// <summary>
 /// Relay to target notification that an inbound session is available.
-/// Contains only the 16-byte canonical SessionId (§4.3).
+/// Contains only the 16-byte canonical SessionId.
 /// </summary>
 public sealed record OrbitRelaySessionRef(
     [property: JsonPropertyName("i")] Guid SessionId);
