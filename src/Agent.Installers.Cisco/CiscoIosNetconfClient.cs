@@ -45,7 +45,7 @@ public sealed class CiscoIosNetconfClient : ICiscoIosNetconfClient
             // envelope.
             doc.LoadXml("""
                 <rpc message-id="1" xmlns="urn:ietf:params:xml:ns:netconf:base:1.0"><edit-config><target><running/></target><config><cli-config-data-block xmlns="http://cisco.com/ns/yang/ned/ios">
-                """ + SecurityElement.Escape(script.ToString()!) + """
+                """ + SecurityElement.Escape(script.ToString()) + """
                 </cli-config-data-block></config></edit-config></rpc>
                 """);
             netconf.SendReceiveRpc(doc);
