@@ -28,7 +28,7 @@ public static class AgentQueuedCommandPayloadCodec
             || string.IsNullOrWhiteSpace(commandType)
             || commandType.Length > 80
             || commandType.Any(c => c is '\n' or '\r')
-            || commandPayload.Length is > 512 * 1024 or 0)
+            || commandPayload.Length is > AgentMessageProtocol.MaximumCommandPayloadBytes or 0)
             throw new AgentMessageProtocolException(
                 "OFFLINE_COMMAND_PAYLOAD_INVALID");
         var key = Encoding.UTF8.GetBytes(idempotencyKey);
@@ -47,16 +47,16 @@ public static class AgentQueuedCommandPayloadCodec
     {
         // 532 is the 12 header bytes plus the 200-byte key cap and the 320-byte type cap, added to
         // the 512 KiB payload cap.
-        if (encoded.Length <= HeaderBytes || encoded.Length > 512 * 1024 + 532)
+        if (encoded.Length <= HeaderBytes || encoded.Length > AgentMessageProtocol.MaximumCommandPayloadBytes + 532)
             throw new AgentMessageProtocolException(
                 "OFFLINE_COMMAND_PAYLOAD_INVALID");
         var offset = 0;
-        var keyBytes = Read(encoded, ref offset, 200);
+        var keyBytes = Read(encoded, ref offset, AgentMessageProtocol.MaximumIdempotencyKeyLength);
         // 320 bytes is enough for any 80-char type in UTF-8.
         var typeBytes = Read(encoded, ref offset, 320);
         // The payload is copied so it can be wiped on rejection. The key and type spans still
         // point into encoded.
-        var commandPayload = Read(encoded, ref offset, 512 * 1024).ToArray();
+        var commandPayload = Read(encoded, ref offset, AgentMessageProtocol.MaximumCommandPayloadBytes).ToArray();
         if (offset != encoded.Length)
             throw new AgentMessageProtocolException(
                 "OFFLINE_COMMAND_PAYLOAD_INVALID");
