@@ -1,8 +1,8 @@
 namespace ControlPlane.Core.Security;
 
 /// <summary>OIDs de algoritmo de digest aceptados para la firma del paquete.
-/// SHA-256/384/512 son fuertes; MD5 y SHA-1 son rechazados deliberadamente
-/// (v3.1 - A6): nunca relajar este conjunto en la cadena de firma.</summary>
+/// SHA-256/384/512 son fuertes; MD5 y SHA-1 son rechazados deliberadamente:
+/// nunca relajar este conjunto en la cadena de firma.</summary>
 public static class AgentPackageSignatureDigestPolicy
 {
     public const string Sha256Oid = "2.16.840.1.101.3.4.2.1";

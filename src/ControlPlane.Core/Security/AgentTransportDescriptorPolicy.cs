@@ -1,10 +1,10 @@
 namespace ControlPlane.Core.Security;
 
 /// <summary>
-/// Política net-new del descriptor de transporte (v3.5.0 O-6, piloto).
+/// Política net-new del descriptor de transporte (piloto).
 ///
 /// NO existe validador de este contrato en ninguna capa: esta es la NUEVA
-/// creación que A-9 exige (inciso 3). Política pura, sin I/O, aislada: el
+/// creación. Política pura, sin I/O, aislada: el
 /// guardrail de postura pública (condena próxima) la invocará cuando el
 /// descriptor se incorpore al contrato verificado; aquí no se cablea nada
 /// en ninguna ruta.
