@@ -1,8 +1,4 @@
-using System.Collections.Concurrent;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using ControlPlane.Core.Discovery;
-using ControlPlane.Core.Security;
 
 namespace ControlPlane.Core.Commands;
 
