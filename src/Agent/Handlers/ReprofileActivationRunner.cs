@@ -4,7 +4,7 @@ using ControlPlane.Core.Commands;
 namespace Agent.Handlers;
 
 /// <summary>
-/// Construye el arnés que corre el script de mantenimiento que emitió el control plane (E5b/D7).
+/// Construye el arnés que corre el script de mantenimiento que emitió el control plane.
 ///
 /// El arnés no es una mejora del script: es lo que hace que la activación sea observable. El script real
 /// detiene al agente y reemplaza el árbol entero -incluido el binario que ejecuta- y un proceso que muere con
@@ -40,7 +40,7 @@ public static class ReprofileActivationRunner
     /// </summary>
     private static string BuildWindows(TimeSpan grace, string scriptPath, string slotDirectory,
                                        string pluginProfile, string version) => $$"""
-        # CLM Platform - arnes de activacion de un re-perfilado (E5b/D7).
+        # CLM Platform - arnes de activacion de un re-perfilado.
         # Corre el script de mantenimiento que emitio el control plane y deja escrito COMO TERMINO, porque el
         # proceso que lo lanzo -el agente- es justamente el que ese script va a detener y reemplazar.
         #
@@ -96,7 +96,7 @@ public static class ReprofileActivationRunner
     private static string BuildLinux(TimeSpan grace, string scriptPath, string slotDirectory,
                                      string pluginProfile, string version) => $$"""
         #!/usr/bin/env bash
-        # CLM Platform - arnes de activacion de un re-perfilado (E5b/D7).
+        # CLM Platform - arnes de activacion de un re-perfilado.
         # Corre el script de mantenimiento que emitio el control plane y deja escrito COMO TERMINO, porque el
         # proceso que lo lanzo -el agente- es justamente el que ese script va a detener y reemplazar.
         #
