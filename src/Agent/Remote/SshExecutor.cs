@@ -98,11 +98,11 @@ public sealed class SshExecutor : IRemoteExecutor
         // without elevation under a GUID name in a directory below the remote home (not /tmp);
         // umask 077 keeps the staging area and the file owner-only. Only then is it installed
         // at the destination path, with elevation when the endpoint asks for it.
-        var display = Guid.NewGuid().ToString("N");
+        var stagedName = Guid.NewGuid().ToString("N");
         // The "N" format yields 32 hex digits only, so the name can be spliced into the
         // double-quoted path without further quoting.
         var staged = await ExecuteAsync(
-            $"umask 077; d=\"$HOME/.orbit-staging\"; mkdir -p \"$d\" && cat > \"$d/{display}\" && printf %s \"$d/{display}\"",
+            $"umask 077; d=\"$HOME/.orbit-staging\"; mkdir -p \"$d\" && cat > \"$d/{stagedName}\" && printf %s \"$d/{stagedName}\"",
             ct, elevate: false, stdin: content).ConfigureAwait(false);
         if (staged.ExitCode != 0)
         {
