@@ -97,10 +97,9 @@ public sealed class ApacheTargetDiscoverer : FileReloadTargetDiscoverer
         // reported version is null.
         var version = VersionLine.Match(versionOutput ?? string.Empty);
         string? reported = version.Success ? version.Groups["v"].Value : null;
-        IReadOnlyList<string> configFilesList = configFiles;
         IReadOnlyList<DiscoveredVirtualHost> virtualHostsList =
             [.. dumped.Select(v => new DiscoveredVirtualHost(v.ServerName, v.Port, v.Aliases, v.ConfigFile))];
-        return new DiscoveryReport(reported, configFilesList, virtualHostsList);
+        return new DiscoveryReport(reported, configFiles, virtualHostsList);
     }
 
     /// <summary>
@@ -141,13 +140,12 @@ public sealed class NginxTargetDiscoverer : FileReloadTargetDiscoverer
         var version = VersionLine.Match(versionOutput ?? string.Empty);
         string? reported = version.Success ? version.Groups["v"].Value : null;
 
-        IReadOnlyList<string> configFiles = parsed.ConfigFiles;
         // One virtual host is produced per listening port, so a server block on ports 80 and 443
         // gives two entries; a block with no ports gives none.
         IReadOnlyList<DiscoveredVirtualHost> virtualHosts =
             [.. parsed.ServerBlocks.SelectMany(b => b.Ports.Select(port =>
                 new DiscoveredVirtualHost(b.ServerName, port, b.Aliases, b.ConfigFile)))];
-        return new DiscoveryReport(reported, configFiles, virtualHosts);
+        return new DiscoveryReport(reported, parsed.ConfigFiles, virtualHosts);
     }
 
     /// <summary>
