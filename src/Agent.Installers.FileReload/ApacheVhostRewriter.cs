@@ -45,7 +45,7 @@ public static class ApacheVhostRewritePlan
         var rewrites = new List<VhostRewrite>();
         // A covering vhost that ALREADY carries a declared certificate which is MORE SPECIFIC than the one
         // being installed is left exactly as it is -- not rewritten, not a refusal.
-        var completed = new List<ApacheVirtualHost>();
+        var preserved = new List<ApacheVirtualHost>();
         foreach (var (vhost, tls) in vhosts)
         {
             // A covering vhost with no SSLCertificateFile is skipped here, because it is not
@@ -60,7 +60,7 @@ public static class ApacheVhostRewritePlan
             // rewritten.
             if (AMoreSpecificCertificateAlreadyServesIt(tls.OrbitCertificateName, canonicalName))
             {
-                completed.Add(vhost);
+                preserved.Add(vhost);
                 continue;
             }
             rewrites.Add(new VhostRewrite(vhost, tls));
@@ -86,7 +86,7 @@ public static class ApacheVhostRewritePlan
 
         // A null reason means the plan may be applied, including when both lists and the uncovered
         // names are empty.
-        return new VhostRewritePlan(rewrites, completed, uncoveredNames, null);
+        return new VhostRewritePlan(rewrites, preserved, uncoveredNames, null);
     }
 
     private static IEnumerable<string> NamesOf(ApacheVirtualHost vhost) =>
