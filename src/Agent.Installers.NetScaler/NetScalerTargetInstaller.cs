@@ -7,9 +7,9 @@ using ControlPlane.Core.Contracts.Models;
 
 namespace Agent.Installers.NetScaler;
 
-// ADR-009: la conexión de gestión se lee del PluginVaultLease bajo la clave "netscaler-conn:{siteName}".
-// Join key del ADR-002: SiteName = sslcertkey nativo compartido entre VIPs (ADR-012 decisión 1).
-// Artefacto en disco: los archivos cert/key bajo /nsconfig/ssl (ADR-012 decisión 7) + su huella y
+// La conexión de gestión se lee del PluginVaultLease bajo la clave "netscaler-conn:{siteName}".
+// Join key: SiteName = sslcertkey nativo compartido entre VIPs.
+// Artefacto en disco: los archivos cert/key bajo /nsconfig/ssl + su huella y
 // los nombres de archivo PREVIOS nos permiten restaurar el vínculo de forma idempotente.
 public sealed class NetScalerTargetInstaller : ITargetInstaller, IConnectionTester
 {
@@ -47,7 +47,7 @@ public sealed class NetScalerTargetInstaller : ITargetInstaller, IConnectionTest
                       ?? throw new InvalidOperationException($"sslcertkey '{b.SiteName}' no encontrado.");
 
         // Serializamos los nombres de archivo PREVIOS dentro de la referencia de backup para
-        // poder restaurarlos exactamente en el Rollback (ADR-012 decisión 1 — set-only, relink):
+        // poder restaurarlos exactamente en el Rollback (set-only, relink):
         //   "netscaler:{certKey}:{previousCertFile}:{previousKeyFile}"
         return new InstallBackup(
             $"netscaler:{b.SiteName}:{current.Files.CertFile}:{current.Files.KeyFile}",
@@ -90,7 +90,7 @@ public sealed class NetScalerTargetInstaller : ITargetInstaller, IConnectionTest
     public async Task RollbackAsync(TargetBinding b, InstallBackup backup, CancellationToken ct)
     {
         // El BackupReference tiene el formato "netscaler:{certKey}:{previousCertFile}:{previousKeyFile}".
-        // Restauramos los archivos de cert/key previos del certkey (ADR-012 decisión 1 set-only relink).
+        // Restauramos los archivos de cert/key previos del certkey (set-only relink).
         var parts = backup.BackupReference.Split(':');
         // A malformed reference returns without error and without restoring anything.
         if (parts.Length < 4) return; // referencia inválida — no se puede restaurar
