@@ -9,8 +9,8 @@ using System.Text.Json.Nodes;
 
 namespace Agent.Installers.Kubernetes;
 
-/// <summary>Implementación del cliente K8s vía REST directo con System.Net.Http (~120 LOC).</summary>
-/// <remarks>AR-2 (Seguridad Alta — cumplida por diseño y documentada): el API server siempre se autentica.
+/// <summary>Implementación del cliente K8s vía REST directo con System.Net.Http.</summary>
+/// <remarks>El API server siempre se autentica.
 /// Cuando la conexión trae <c>CaCertPem</c>, TODAS las peticiones TLS al API server validan contra ese CA (sin
 /// advertencia) y el nombre del host. Si <c>CaCertPem</c> es null/vacío, el certificado del API server se valida contra
 /// las raíces del sistema (como la postura TLS del agente) y se emite una advertencia explícita a stderr UNA sola vez
@@ -23,10 +23,10 @@ public sealed class KubernetesClient : IKubernetesClient
     // Deduplica la advertencia AR-2 por cluster (una por proceso), no por cada request.
     private static readonly ConcurrentDictionary<string, byte> Warned = new();
 
-    private readonly string _backupDir; // sidecars ClusterClientCertificateInformation fuera del cluster (R1).
+    private readonly string _backupDir; // sidecars del Secret fuera del cluster.
     public KubernetesClient(string? backupDirectory = null)
     {
-        // Directorio de sidecars SIEMPRE fuera del cluster bajo el wiring por defecto (AP1-G R1).
+        // Directorio de sidecars SIEMPRE fuera del cluster bajo el wiring por defecto.
         _backupDir = backupDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "clm-agent", "k8s-secret-backups");
     }
     private static string CollectionUrl(KubernetesConnection conn) => conn.ApiServerUrl.TrimEnd('/') + "/api/v1/namespaces/" + Uri.EscapeDataString(conn.Namespace) + "/secrets";
@@ -35,7 +35,7 @@ public sealed class KubernetesClient : IKubernetesClient
     {
         var handler = new HttpClientHandler
         {
-            // AR-2: la validación TLS del API server depende de si CaCertPem está configurada (ver BuildTlsValidation).
+            // La validación TLS del API server depende de si CaCertPem está configurada (ver BuildTlsValidation).
             ServerCertificateCustomValidationCallback = BuildTlsValidation(conn),
         };
         var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(100) };
@@ -44,7 +44,7 @@ public sealed class KubernetesClient : IKubernetesClient
     }
 
     /// <summary>
-    /// AR-2: si <c>CaCertPem</c> está presente, valida el cert del API server contra esa CA (cadena armada con
+    /// Si <c>CaCertPem</c> está presente, valida el cert del API server contra esa CA (cadena armada con
     /// <see cref="X509Chain"/>), exige que el nombre del host coincida y NO emite advertencia. Si está ausente, valida
     /// contra las raíces del sistema y emite una advertencia a <see cref="WarnSink"/> UNA vez por cluster por proceso.
     /// La advertencia se activa cuando la validación realmente corre (una por cada petición TLS); el
@@ -111,7 +111,7 @@ public sealed class KubernetesClient : IKubernetesClient
             ["data"] = new JsonObject
             {
                 ["tls.crt"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(certChainPem)),
-                ["tls.key"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(privateKeyPem)), // del lease AP1-C; NUNCA se loguea.
+                ["tls.key"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(privateKeyPem)), // del lease; NUNCA se loguea.
             },
         };
         return body.ToJsonString();
@@ -122,7 +122,7 @@ public sealed class KubernetesClient : IKubernetesClient
         return DecodeData(await GetSecretNodeAsync(http, conn, ct), "tls.crt");
     }
 
-    /// <summary>Crea el Secret vía POST; si existe, le cambia tls.crt y tls.key vía PUT con el resourceVersion actual (R3).</summary>
+    /// <summary>Crea el Secret vía POST; si existe, le cambia tls.crt y tls.key vía PUT con el resourceVersion actual.</summary>
     public async Task UpsertTlsSecretAsync(KubernetesConnection conn, string certChainPem, string privateKeyPem, CancellationToken ct)
     {
         using var http = CreateHttpClient(conn);
@@ -135,7 +135,7 @@ public sealed class KubernetesClient : IKubernetesClient
         }
 
         // Se reemplazan sólo tls.crt y tls.key sobre el objeto leído: labels, annotations y otras claves de data se
-        // conservan, y su resourceVersion da el 409 ante cualquier escritor concurrente (R3).
+        // conservan, y su resourceVersion da el 409 ante cualquier escritor concurrente.
         if (existing["data"] is not JsonObject data)
         {
             existing["data"] = data = new JsonObject();
@@ -147,7 +147,7 @@ public sealed class KubernetesClient : IKubernetesClient
         (await http.PutAsync(ItemUrl(conn), put, ct)).EnsureSuccessStatusCode();
     }
 
-    /// <summary>Sidecar local de ClusterClientCertificateInformation: {existed, tls.crt, tls.key} en base64.</summary>
+    /// <summary>Sidecar local del Secret: {existed, tls.crt, tls.key} en base64.</summary>
     public async Task BackupSecretAsync(KubernetesConnection conn, CancellationToken ct)
     {
         using var http = CreateHttpClient(conn);
@@ -163,7 +163,7 @@ public sealed class KubernetesClient : IKubernetesClient
         WriteRestricted(SidecarPath(conn), sidecar.ToJsonString());
     }
 
-    /// <summary>Rollback R3: si no existía, borra el Secret; si existía, lo vuelve a crear.</summary>
+    /// <summary>Rollback: si no existía, borra el Secret; si existía, lo vuelve a crear.</summary>
     public async Task RestoreSecretAsync(KubernetesConnection conn, CancellationToken ct)
     {
         var path = SidecarPath(conn);
@@ -210,7 +210,7 @@ public sealed class KubernetesClient : IKubernetesClient
         (await http.GetAsync(url, ct)).EnsureSuccessStatusCode();
     }
 
-    /// <summary>Sidecar de backup FUERA del cluster (R1): ruta = <c>directorio de backups/hash(SecretId).json</c>.</summary>
+    /// <summary>Sidecar de backup FUERA del cluster: ruta = <c>directorio de backups/hash(SecretId).json</c>.</summary>
     private string SidecarPath(KubernetesConnection conn)
     {
         var secretId = $"{conn.ApiServerUrl}|{conn.Namespace}|{conn.SecretName}";

@@ -6,7 +6,7 @@ using ControlPlane.Core.Contracts.Models;
 
 namespace Agent.Installers.Kubernetes;
 
-/// <summary>Adaptador Kubernetes (§D): backup (GET) → install (PEM directo + lease) → verify (thumbprint del Secret) → reload (no-op).</summary>
+/// <summary>Adaptador Kubernetes: backup (GET) → install (PEM directo + lease) → verify (thumbprint del Secret) → reload (no-op).</summary>
 public sealed class KubernetesTargetInstaller : ITargetInstaller, IConnectionTester
 {
     private static readonly JsonSerializerOptions JsonOpts = new() { PropertyNameCaseInsensitive = true };
@@ -37,7 +37,7 @@ public sealed class KubernetesTargetInstaller : ITargetInstaller, IConnectionTes
     {
         var conn = await ConnAsync(b.SiteName, ct);
         var key = await _vault.Lease.ReadAsync(material.PrivateKeyLocationRef, ct);
-        // La key PEM llega directa a StringContent → el body HTTP; NUNCA toca disco (NR-7).
+        // La key PEM llega directa a StringContent → el body HTTP; NUNCA toca disco.
         var chain = string.IsNullOrEmpty(material.ChainPem) ? material.CertificatePem : material.CertificatePem + "\n" + material.ChainPem;
         await _client.UpsertTlsSecretAsync(conn, chain, key, ct);
     }
