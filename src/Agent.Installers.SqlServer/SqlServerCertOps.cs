@@ -64,8 +64,7 @@ public sealed class SqlServerCertOps : ISqlServerCertOps
     {
         EnsureWindows();
         // el permiso de lectura de la clave privada para la cuenta del servicio no se concede aquí
-        var serviceAccount = ResolveServiceAccount(serviceName);
-        _ = serviceAccount;
+        _ = ResolveServiceAccount(serviceName);
         return false;
     }
 
