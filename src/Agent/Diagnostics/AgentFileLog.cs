@@ -82,7 +82,7 @@ public sealed class AgentFileLog(AgentFileLogOptions options, Func<DateTimeOffse
                     Prune();
                 }
             }
-            catch (Exception error2) when (error2 is IOException or UnauthorizedAccessException
+            catch (Exception writeFailure) when (writeFailure is IOException or UnauthorizedAccessException
                 or NotSupportedException or ArgumentException)
             {
                 // No hay a dónde mandar el error de escribir los registros. El plan sigue.
