@@ -23,8 +23,7 @@ public sealed class SignalRAgentHealthClient(ILoggerFactory loggerFactory) : IAg
     {
         // The transport is declared before the connection, so it is disposed after the connection.
         await using var transport = await AgentTransportSessionFactory.OpenAsync(options, identity, loggerFactory, ct);
-        var connection = AgentHubConnectionFactory.Create(options.HubUrl, identity, transport.Proxy, automaticReconnect: false, trustDevServerCertificate: options.DevTrustServerCertificate);
-        await using var _ = connection;
+        await using var connection = AgentHubConnectionFactory.Create(options.HubUrl, identity, transport.Proxy, automaticReconnect: false, trustDevServerCertificate: options.DevTrustServerCertificate);
         await connection.StartAsync(ct);
         // The server returns the id it authenticated. This method does not compare it; the caller
         // does.
