@@ -93,7 +93,7 @@ public sealed class AgentSignedCommandProcessor
 
                 // The replay window is 1024 sequences. For example, with a highest sequence of
                 // 5000, every sequence up to 3976 is refused.
-                var lowWaterMark = Math.Max(0, ledger.HighestSequence - 1024);
+                var lowWaterMark = Math.Max(0, ledger.HighestSequence - AgentMessageProtocol.ReplayWindowSize);
                 if (envelope.Sequence <= lowWaterMark) return SignFixedFailure(envelope, identity, "COMMAND_SEQUENCE_TOO_OLD");
                 // Catches a sequence number or a message id reused under a different idempotency key; the ledger
                 // holds each only once.
@@ -192,15 +192,15 @@ public sealed class AgentSignedCommandProcessor
         // accepted.
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         if (envelope.ExpiresAtUnixSeconds <= now ||
-            envelope.IssuedAtUnixSeconds > now + 60 ||
-            envelope.IssuedAtUnixSeconds < now - 1800 ||
-            envelope.ExpiresAtUnixSeconds - envelope.IssuedAtUnixSeconds is <= 0 or > 1800)
+            envelope.IssuedAtUnixSeconds > now + AgentMessageProtocol.MaximumClockSkewSeconds ||
+            envelope.IssuedAtUnixSeconds < now - AgentMessageProtocol.MaximumCommandLifetimeSeconds ||
+            envelope.ExpiresAtUnixSeconds - envelope.IssuedAtUnixSeconds is <= 0 or > AgentMessageProtocol.MaximumCommandLifetimeSeconds)
             throw new AgentMessageProtocolException("COMMAND_EXPIRED");
         nonce = AgentMessageProtocol.DecodeBase64(envelope.NonceBase64, 32, "COMMAND_NONCE_INVALID");
         // This is only a length check; 64 bytes is a P-256 P1363 signature. The signature itself
         // is verified below.
         _ = AgentMessageProtocol.DecodeBase64(envelope.SignatureBase64, 64, "COMMAND_SIGNATURE_INVALID");
-        payload = AgentMessageProtocol.DecodePayload(envelope.CommandPayloadBase64, 512 * 1024, "COMMAND_PAYLOAD_SIZE_INVALID");
+        payload = AgentMessageProtocol.DecodePayload(envelope.CommandPayloadBase64, AgentMessageProtocol.MaximumCommandPayloadBytes, "COMMAND_PAYLOAD_SIZE_INVALID");
         if (!AgentMessageProtocol.VerifyCommandSignature(envelope, identity.CommandSigningKey))
             throw new AgentMessageProtocolException("COMMAND_SIGNATURE_INVALID");
         return identity;
@@ -267,7 +267,7 @@ public sealed class AgentSignedCommandProcessor
     {
         // This must use the same 1024 window as HandleAsync, or lookups and sequence checks
         // disagree.
-        var lowWaterMark = Math.Max(0, ledger.HighestSequence - 1024);
+        var lowWaterMark = Math.Max(0, ledger.HighestSequence - AgentMessageProtocol.ReplayWindowSize);
         ledger.Entries.RemoveAll(e => e.Sequence <= lowWaterMark);
     }
 
