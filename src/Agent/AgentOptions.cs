@@ -1,3 +1,5 @@
+using ControlPlane.Core.Security;
+
 namespace Agent;
 
 /// <summary>
@@ -87,8 +89,8 @@ public static class AgentOptionsValidator
         // A null OfflineQueue skips the bounds check.
         if (options.OfflineQueue is not null
             && (options.OfflineQueue.PollSeconds is < 1 or > 60
-                || options.OfflineQueue.BatchSize is < 1 or > 100
-                || options.OfflineQueue.Capacity is < 1 or > 1000))
+                || options.OfflineQueue.BatchSize is < 1 or > AgentOfflineQueueProtocol.MaximumBatchSize
+                || options.OfflineQueue.Capacity is < 1 or > AgentOfflineQueueProtocol.MaximumLocalItems))
         {
             throw new InvalidOperationException("Agent:OfflineQueue contains values outside the supported bounds.");
         }

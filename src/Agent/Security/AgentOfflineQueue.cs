@@ -82,7 +82,7 @@ public sealed class AgentOfflineQueueStore
             // is not lowered, so every call keeps failing until the clock is back within 60
             // seconds.
             if (state.LastObservedUnixSeconds > 0 &&
-                current < state.LastObservedUnixSeconds - 60)
+                current < state.LastObservedUnixSeconds - AgentOfflineQueueProtocol.ClockRollbackToleranceSeconds)
             {
                 AddEvent(state, now, null, "CLOCK_ROLLBACK_DETECTED");
                 await SaveAsync(state, ct);
@@ -127,7 +127,7 @@ public sealed class AgentOfflineQueueStore
     {
         // Checked before taking the gate. The 100-command limit applies whatever the capacity.
         if (batch.Version != "clm-agent-offline-v1" ||
-            batch.Commands.Count > 100)
+            batch.Commands.Count > AgentOfflineQueueProtocol.MaximumBatchSize)
         {
             throw new AgentMessageProtocolException(
                 "AGENT_LOCAL_QUEUE_BATCH_INVALID");
@@ -369,7 +369,7 @@ public sealed class AgentOfflineQueueStore
             return new AgentOfflineQueueState();
         }
         // 33554432 is 32 × 1024 × 1024 characters, the same limit SaveAsync enforces.
-        if (json.Length > 33554432)
+        if (json.Length > AgentOfflineQueueProtocol.MaximumLocalStateCharacters)
         {
             throw new AgentMessageProtocolException(
                 "AGENT_LOCAL_QUEUE_CORRUPT");
@@ -389,7 +389,7 @@ public sealed class AgentOfflineQueueStore
                 state.Outbox is null ||
                 state.Events is null ||
                 state.Inbox.Count + state.Outbox.Count > options.Capacity ||
-                state.Events.Count > 256 ||
+                state.Events.Count > AgentOfflineQueueProtocol.MaximumLocalEventCount ||
                 state.Inbox.Any(x => x is null || x.Lease is null ||
                     x.Lease.LeaseId == Guid.Empty ||
                     x.Lease.Command is null ||
@@ -427,7 +427,7 @@ public sealed class AgentOfflineQueueStore
             AgentOfflineQueueJsonContext.Default.AgentOfflineQueueState);
         // This is the same bound as LoadAsync, so every saved state can be read back. An oversize
         // state is reported as a capacity error and nothing is written.
-        if (json.Length > 33554432)
+        if (json.Length > AgentOfflineQueueProtocol.MaximumLocalStateCharacters)
         {
             throw new AgentMessageProtocolException(
                 "AGENT_LOCAL_QUEUE_CAPACITY_EXCEEDED");
@@ -448,9 +448,9 @@ public sealed class AgentOfflineQueueStore
             Code = code
         });
         // Keep the newest 256 events. The 257th add drops the oldest.
-        if (state.Events.Count > 256)
+        if (state.Events.Count > AgentOfflineQueueProtocol.MaximumLocalEventCount)
         {
-            state.Events.RemoveRange(0, state.Events.Count - 256);
+            state.Events.RemoveRange(0, state.Events.Count - AgentOfflineQueueProtocol.MaximumLocalEventCount);
         }
     }
 }
