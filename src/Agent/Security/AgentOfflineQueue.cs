@@ -368,7 +368,7 @@ public sealed class AgentOfflineQueueStore
             // No stored secret yet means an empty queue. Other store failures propagate.
             return new AgentOfflineQueueState();
         }
-        // 33554432 is 32 × 1024 × 1024 characters, the same limit SaveAsync enforces.
+        // 32 × 1024 × 1024 characters, the same limit SaveAsync enforces.
         if (json.Length > AgentOfflineQueueProtocol.MaximumLocalStateCharacters)
         {
             throw new AgentMessageProtocolException(
